@@ -748,8 +748,8 @@ namespace UpdateLibrary
                         int counter = 0;
                         int counter2 = 0;
 
-                        // jedes Element überprüfen
-                        foreach (string lang in Ajson.Keys)
+                        // jedes Element des neuen Wertes überprüfen
+                        foreach (string lang in Anew.Keys)
                         {
                             counter++;
                             if (lang == "ger")
@@ -797,8 +797,8 @@ namespace UpdateLibrary
                         {
                             string value = A.fields[keys];
                             // wenn es einen automatisch generierten Schlüssel geben sollte,
-                            // wird dieser mit "NULL" für die DB gesetzt und die DB muss sich darum kümmern
-                            zdtB[keys.Replace("@", "")] = value == "@NextAvailID@" ? "NULL" : value;
+                            // bleibt dieser leer (NULL) und die DB muss sich darum kümmern
+                            zdtB[keys.Replace("@", "")] = value == "@NextAvailID@" ? (object)DBNull.Value : value;
                         }
                     }
                 }

@@ -5,7 +5,7 @@ using DatabaseLibrary;
 namespace UpdateLibrary
 {
     /// <summary>
-    /// ConType, Integrity and Row_Format are not used in these files.
+    /// ConType and Row_Format are not used in these files.
     /// </summary>
     public enum ConType { Check, Foreign, Primary, Unique};
 
@@ -23,7 +23,7 @@ namespace UpdateLibrary
     /// </summary>
     public enum Engine { InnoDB, MyISAM, BDB, HEAP, ISAM, MERGE, MRG_MyISAM, ARCHIVE};
 
-    public enum Integrity { None, Restrict, Cascade, SetNull, SetDefault };
+    public enum Integrity { NoAction, Restrict, Cascade, SetNull, SetDefault };
 
     public enum KeyType { Unknown, Primary, Alternate, Foreign, Reference, Unique, Fulltext, Index }
 

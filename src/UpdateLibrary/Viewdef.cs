@@ -151,7 +151,7 @@ namespace UpdateLibrary
             if (security_type!="")
                 sb.Append("  SQL SECURITY " + security_type + "\r\n");
             sb.Append("  VIEW `" + Name + "`\r\n");
-            sb.Append("  " + definition + "\r\n");
+            sb.Append("  AS " + definition + "\r\n");
             if (check_option!="")
               sb.Append("  WITH " + check_option + " CHECK OPTION");
 
