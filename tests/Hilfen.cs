@@ -112,7 +112,8 @@ namespace Tests
 	}
 
 	/// <summary>
-	/// Beantwortet die modalen Dialoge eines Aufrufs der Reihe nach (über einen WinForms-Timer).
+	/// Beantwortet die modalen Dialoge eines Aufrufs der Reihe nach (über einen WinForms-Timer);
+	/// weitere Dialoge werden abgebrochen und lassen den Test scheitern.
 	/// </summary>
 	internal static class Dialog
 	{
@@ -125,11 +126,12 @@ namespace Tests
 				timer.Tick += (s, e) =>
 				{
 					Form f = Application.OpenForms.Count > 0 ? Application.OpenForms[Application.OpenForms.Count - 1] : null;
-					if (f == null || f == offen || !f.Visible || n >= Antworten.Length)
+					if (f == null || f == offen || !f.Visible)
 						return;
 					offen = f;
 					f.VisibleChanged += (s2, e2) => offen = null;
-					Antworten[n++](f);
+					(n < Antworten.Length ? Antworten[n] : Knopf(DialogResult.Cancel))(f);
+					n++;
 				};
 				timer.Start();
 				T ergebnis = Aufruf();
@@ -148,11 +150,13 @@ namespace Tests
 			return f => { f.DialogResult = Ergebnis; f.Close(); };
 		}
 
-		public static Action<Form> Datei(string Name)
+		public static Action<Form> Datei(string Name, Action<string> Angeboten = null)
 		{
 			return f =>
 			{
-				Steuerelemente(f).OfType<ComboBox>().First().Text = Name;
+				ComboBox name = Steuerelemente(f).OfType<ComboBox>().First(c => c.DropDownStyle == ComboBoxStyle.DropDown);
+				Angeboten?.Invoke(name.Text);
+				name.Text = Name;
 				((IButtonControl)f.AcceptButton).PerformClick();
 			};
 		}

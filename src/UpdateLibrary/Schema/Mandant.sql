@@ -27,3 +27,55 @@ CREATE TABLE bereiche (
   rgt INT NOT NULL DEFAULT 0,
   root INT NULL
 );
+
+-- Berichtsgenerator
+CREATE TABLE formulare (
+  FormularID INT NOT NULL PRIMARY KEY,
+  aName VARCHAR(200) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE benutzerreport (
+  BenutzerReportID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  aBezeichnung VARCHAR(100) NOT NULL,
+  aBemerkungen TEXT NULL,
+  ModulID INT NOT NULL DEFAULT 0,
+  FormularID INT NULL,
+  Versionhash VARCHAR(40) NOT NULL DEFAULT 'neu'
+);
+
+CREATE TABLE tabelle (
+  TabelleID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  aTabellenName VARCHAR(64) NOT NULL
+);
+
+CREATE TABLE datenbankfelder (
+  DatenbankfeldID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  TabelleID INT NOT NULL,
+  aFeld VARCHAR(64) NOT NULL,
+  aBezeichnung VARCHAR(100) NOT NULL DEFAULT '',
+  eTyp INT NOT NULL DEFAULT 0
+);
+
+-- JoinTableID verweist auf eine andere Zeile, JoinColumnID auf datenbankfelder
+CREATE TABLE tablejoin (
+  TableJoinID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  BenutzerReportID INT NOT NULL,
+  TabelleID INT NULL,
+  aAlias VARCHAR(30) NOT NULL,
+  eJoinType TINYINT NOT NULL DEFAULT 0,
+  JoinTableID INT NULL,
+  JoinColumnID INT NULL
+);
+
+-- TableID ist die TableJoinID der Tabelle im Bericht
+CREATE TABLE filtercondition (
+  FilterConditionID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  BenutzerReportID INT NOT NULL,
+  TableID INT NOT NULL,
+  FieldID INT NOT NULL,
+  eConditionType TINYINT NOT NULL DEFAULT 0,
+  aWert1 VARCHAR(255) NOT NULL DEFAULT '',
+  aAnzeigeWert1 VARCHAR(255) NOT NULL DEFAULT '',
+  aWert2 VARCHAR(255) NOT NULL DEFAULT '',
+  aAnzeigeWert2 VARCHAR(255) NOT NULL DEFAULT ''
+);
