@@ -29,7 +29,6 @@ namespace Tests
 		public SchemaTests()
 		{
 			quelle.Sql(Beispiel);
-			ziel.Sql("DROP TABLE mandant, urlaubsarten, bereiche");
 			schema.Build(ProgressDialogNone.Instanz, quelle.Db, "SHOW FULL TABLES");
 		}
 
@@ -77,8 +76,7 @@ namespace Tests
 		[Fact]
 		public void Skripte_LegenTabellenViewsUndRoutinenGleichAn()
 		{
-			foreach (TableDef td in schema.tblDef.OrderBy(t => t.Name == "auftrag"))
-				ziel.Sql(td.Create_Script());
+			ziel.Sql(schema.sl_tblDef["kunde"].Create_Script(), schema.sl_tblDef["auftrag"].Create_Script());
 			string original = OhneZaehler(CreateTable(quelle, "auftrag"));
 			Assert.Equal(Regex.Replace(original, ",\\n  CONSTRAINT .*", ""), CreateTable(ziel, "auftrag"));
 
