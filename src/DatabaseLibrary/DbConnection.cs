@@ -19,7 +19,10 @@ namespace DatabaseLibrary
 		private DbConnectionRaw raw;
 		private bool exceptions;
 
-		public static DbConnection Current { get; internal set; }
+		/// <summary>
+		/// Die Hauptverbindung der Anwendung (beim Dienst die des angemeldeten Benutzers).
+		/// </summary>
+		public static DbConnection Current { get; set; }
 
 		public DbConnection(DbConnectionRaw Raw)
 		{
@@ -138,9 +141,9 @@ namespace DatabaseLibrary
 			return getResultReader(Sql, null);
 		}
 
-		internal DataTable Tabelle(string Sql)
+		internal DataTable Tabelle(string Sql, params Parameter[] Parameters)
 		{
-			return raw.Lesen(Sql, null);
+			return raw.Lesen(Sql, Parameters);
 		}
 
 		internal MySqlCommand Befehl(string Sql, Parameter[] Parameters)

@@ -1,6 +1,5 @@
 using Daten;
 using DatabaseLibrary;
-using Logik;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

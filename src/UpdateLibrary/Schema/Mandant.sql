@@ -4,10 +4,48 @@ $VAR_ON$
 CREATE DATABASE `$DATABASE1$` DEFAULT CHARACTER SET utf8mb4;
 USE `$DATABASE1$`;
 
+-- die Einstellungen des Mandanten; ePatchKanal: 1 Stabil, 2 Prärelease, 3 Test
 CREATE TABLE mandant (
   MandantID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
   aBezeichnung VARCHAR(100) NOT NULL DEFAULT '',
-  aFenvitoVersion VARCHAR(20) NOT NULL DEFAULT ''
+  aFenvitoVersion VARCHAR(20) NOT NULL DEFAULT '',
+  aAvenueZielVersion VARCHAR(20) NOT NULL DEFAULT '',
+  aAvenueMinVersion VARCHAR(20) NOT NULL DEFAULT '',
+  ePatchKanal INT NOT NULL DEFAULT 1,
+  aAvenueUpdatePfad VARCHAR(255) NOT NULL DEFAULT ''
+);
+
+CREATE TABLE mandantensprache (
+  SpracheID INT NOT NULL PRIMARY KEY,
+  ISO639_2B CHAR(3) NOT NULL
+);
+
+-- eTyp: 1 Benutzer, 2 Administrator, 3 Service
+CREATE TABLE user (
+  UserID INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  aUserName VARCHAR(50) NOT NULL UNIQUE,
+  eTyp INT NOT NULL DEFAULT 1,
+  SpracheID INT NULL
+);
+
+-- eGruppe 0: Mandant
+CREATE TABLE einstellung (
+  eGruppe INT NOT NULL,
+  aSchluessel VARCHAR(100) NOT NULL,
+  aName VARCHAR(100) NOT NULL,
+  aWert TEXT NULL,
+  PRIMARY KEY (eGruppe, aSchluessel, aName)
+);
+
+-- die Windows-Dienste des Mandanten
+CREATE TABLE dienst (
+  aServiceName VARCHAR(100) NOT NULL PRIMARY KEY,
+  eTyp INT NOT NULL,
+  aDisplayName VARCHAR(100) NOT NULL,
+  aServicePath VARCHAR(255) NOT NULL,
+  aPcName VARCHAR(100) NOT NULL,
+  aPcIdentifier VARCHAR(50) NOT NULL,
+  aVersion VARCHAR(20) NOT NULL DEFAULT ''
 );
 
 CREATE TABLE urlaubsarten (
@@ -29,9 +67,15 @@ CREATE TABLE bereiche (
 );
 
 -- Berichtsgenerator
+-- aName: der Name je Sprache als JSON
 CREATE TABLE formulare (
   FormularID INT NOT NULL PRIMARY KEY,
-  aName VARCHAR(200) NOT NULL DEFAULT ''
+  aName TEXT NOT NULL,
+  SpracheID INT NULL,
+  bDaten LONGBLOB NULL,
+  aDateiname VARCHAR(255) NULL,
+  nVersion INT NOT NULL DEFAULT 0,
+  dAenderung DATETIME NULL
 );
 
 CREATE TABLE benutzerreport (
