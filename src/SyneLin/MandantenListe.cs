@@ -9,7 +9,7 @@ namespace SyneLin
 	/// <summary>
 	/// Die Mandanten aus der zentralen Datenbank, auf die unter HKCU\SOFTWARE\Valnefen\FENVITO die
 	/// Werte Server, Database ("mandanten"), Port, User und Interface zeigen; mit demselben Login
-	/// werden die Datenbanken der Mandanten geöffnet.
+	/// werden die Datenbanken der Mandanten geöffnet und ihre Einstellungen gelesen.
 	/// </summary>
 	public class MandantenListe
 	{
@@ -43,6 +43,10 @@ namespace SyneLin
 			finally
 			{
 				zentrale.Datenbankverbindung.Close();
+			}
+			foreach (MandantEntry mandant in MandantEntries)
+			{
+				mandant.VerifyDatabase(out _, true, false);
 			}
 		}
 

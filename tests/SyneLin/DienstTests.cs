@@ -88,7 +88,7 @@ namespace Tests
 			db.Sql("INSERT INTO dienst VALUES ('FenvitoAutomatisierung.1', 1, 'Alt', '/tmp', 'ANDERER', '-', '')");
 			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Schluessel + @"\FenvitoAutomatisierung.1"))
 				key.SetValue("user", "dienst");
-			ServiceManager manager = Manager();
+			ServiceManager manager = new ServiceManager(new MandantenListe().MandantEntries.Single(), FenvitoServiceTyp.Postbuch);
 			Func<string, string, string> install = (name, benutzer) =>
 				Assert.ThrowsAny<Exception>(() => manager.Install(ProgressDialogNone.Instanz, name, benutzer, benutzer == "anna" ? "a" : "geheim", pfad, liste)).Message;
 
