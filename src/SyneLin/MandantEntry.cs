@@ -29,9 +29,8 @@ namespace SyneLin
 			Laden(Connection, MitDiensten);
 		}
 
-		internal MandantEntry(int ID, string Bezeichnung, string Datenbank, string Host, uint Port, DB_INTERFACE Interface, bool AdminSperre, string Benutzer, string Passwort)
+		internal MandantEntry(string Bezeichnung, string Datenbank, string Host, uint Port, DB_INTERFACE Interface, bool AdminSperre, string Benutzer, string Passwort)
 		{
-			this.ID = ID;
 			this.Bezeichnung = Bezeichnung;
 			this.Datenbank = Datenbank;
 			this.Host = Host;
@@ -41,8 +40,6 @@ namespace SyneLin
 			benutzer = Benutzer;
 			passwort = Passwort;
 		}
-
-		internal int ID { get; }
 
 		public string Bezeichnung { get; private set; }
 

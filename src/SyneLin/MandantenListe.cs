@@ -31,12 +31,12 @@ namespace SyneLin
 			try
 			{
 				zentrale.EnableExceptions();
-				using (DataReaderEx reader = zentrale.getResultReaderEx("SELECT MandantID, aBezeichnung, aDatenbank, aHost, nPort, eInterface, bAdminSperre FROM mandanten ORDER BY aBezeichnung"))
+				using (DataReaderEx reader = zentrale.getResultReaderEx("SELECT aBezeichnung, aDatenbank, aHost, nPort, eInterface, bAdminSperre FROM mandanten ORDER BY aBezeichnung"))
 				{
 					while (reader.Read())
 					{
-						MandantEntries.Add(new MandantEntry(reader.GetInt32(0), reader.GetString(1), reader.GetString(2), reader.GetString(3), (uint)reader.GetInt32(4),
-							(DB_INTERFACE)reader.GetInt32(5), reader.GetInt32(6) != 0, benutzer, ""));
+						MandantEntries.Add(new MandantEntry(reader.GetString(0), reader.GetString(1), reader.GetString(2), (uint)reader.GetInt32(3),
+							(DB_INTERFACE)reader.GetInt32(4), reader.GetInt32(5) != 0, benutzer, ""));
 					}
 				}
 			}

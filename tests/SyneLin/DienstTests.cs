@@ -99,11 +99,11 @@ namespace Tests
 
 			db.Sql("INSERT INTO user (aUserName, eTyp) VALUES ('zweiter', 3)");
 			Zentrale.Konto(db.Name, "zweiter", "geheim");
-			Updateserver.Paket("updates.vendor.example/Patch/Stabil/Patch 2.1.00.05/Services 2.1.00.05", ("Dienst", "liesmich.txt", "-"));
-			Assert.Contains("FenvitoServices.exe' existiert nicht.", Assert.Throws<Exception>(() => Installieren(manager, "zweiter")).Message);
 			Updateserver.Einrichten();
 			Directory.CreateDirectory(Updateserver.Wurzel + "/updates.vendor.example/Patch/Stabil");
-			Directory.CreateDirectory(Updateserver.Wurzel + "/updates.vendor.example/Patch/Praerelease");
+			Updateserver.Paket("updates.vendor.example/Patch/Praerelease/Patch 2.1.00.05/Services 2.1.00.05", ("Dienst", "liesmich.txt", "-"));
+			Assert.Contains("FenvitoServices.exe' existiert nicht.", Assert.Throws<Exception>(() => Installieren(manager, "zweiter")).Message);
+			Directory.Delete(Updateserver.Wurzel + "/updates.vendor.example/Patch/Praerelease/Patch 2.1.00.05", true);
 			Assert.Equal("Installation nicht möglich, da derzeit kein Paket für FENVITO Postbuch zum Download bereitgestellt wird.", install("Postbuch", "zweiter"));
 			Assert.False(manager.IsInstalled);
 
