@@ -15,8 +15,6 @@ namespace UpdateLibrary
         public StatusTag Tag;
         [NonSerialized]
         internal TableDef tabdef;
-        [NonSerialized]
-        private FieldDef[] fields;
 
         private KeyType keyType;
         private string name = "";
@@ -125,15 +123,14 @@ namespace UpdateLibrary
             }
 
         /// <summary>
-        /// Verbindet die Spalten mit den Feldern der Tabelle.
+        /// Prüft die Spalten gegen die Felder der Tabelle und meldet fehlende im Trace.
         /// </summary>
         public void Update_FieldRef()
             {
-            fields = new FieldDef[columns.Length];
-            for (int i = 0; i < columns.Length; i++)
+            foreach (string spalte in columns)
                 {
-                if (!tabdef.sl_fielddef.TryGetValue(columns[i], out fields[i]))
-                    Trace.WriteLine(tabdef.Name + "." + name + ": Feld " + columns[i] + " fehlt.", "KeyDef");
+                if (!tabdef.sl_fielddef.ContainsKey(spalte))
+                    Trace.WriteLine(tabdef.Name + "." + name + ": Feld " + spalte + " fehlt.", "KeyDef");
                 }
             }
     } // class KeyDef
