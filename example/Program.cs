@@ -39,7 +39,7 @@ namespace Beispiel
 
 		private static void Ausgeben(DatabaseDef Schema)
 		{
-			foreach (TableDef td in Schema.tblDef)
+			foreach (TableDef td in Schema.tblDef ?? new TableDef[0])
 				Console.WriteLine(td.Create_Script());
 			foreach (ViewDef vd in Schema.viewDef ?? new ViewDef[0])
 				Console.WriteLine(vd.Create_Script());

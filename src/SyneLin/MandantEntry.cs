@@ -4,8 +4,6 @@ using DatabaseLibrary;
 using Daten;
 using Daten.Services;
 using Tools;
-using WindowsControlLibrary;
-using WindowsControlLibrary.Base;
 
 namespace SyneLin
 {
@@ -100,8 +98,6 @@ namespace SyneLin
 				PatchKanal = EnumWrapper.GetByID<PatchKanal>(reader.GetInt32(4)) ?? PatchKanal.Stabil;
 				AvenueUpdatePfad = reader.GetString(5);
 			}
-			SpracheStand = RegistryHelper.GlobalRegistryHelper.GetDateTime("SpracheStand", null, GlobalGroup.Mandant, Connection);
-			FormularStand = RegistryHelper.GlobalRegistryHelper.GetDateTime("FormularStand", null, GlobalGroup.Mandant, Connection);
 			if (MitDiensten)
 			{
 				FenvitoServices = FenvitoService.Load(Connection);

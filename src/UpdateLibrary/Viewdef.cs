@@ -110,6 +110,8 @@ namespace UpdateLibrary
                             {
                             if (j == i)
                                 definition = sa[j];
+                            else if (sa[j].StartsWith("("))
+                                definition += sa[j];
                             else
                                 definition += " " + sa[j];
                             }

@@ -24,13 +24,5 @@ namespace WindowsControlLibrary
 			DbConnection.Current.getScalar("REPLACE INTO einstellung (eGruppe, aSchluessel, aName, aWert) VALUES (@Gruppe, @Schluessel, @Name, @Wert)",
 				new Parameter("Gruppe", (int)Group), new Parameter("Schluessel", SubKey ?? ""), new Parameter("Name", Name), new Parameter("Wert", wert));
 		}
-
-		internal DateTime? GetDateTime(string Name, string SubKey, GlobalGroup Group, DbConnection Verbindung)
-		{
-			Verbindung.EnableExceptions();
-			object wert = Verbindung.getScalar("SELECT aWert FROM einstellung WHERE eGruppe=@Gruppe AND aSchluessel=@Schluessel AND aName=@Name",
-				new Parameter("Gruppe", (int)Group), new Parameter("Schluessel", SubKey ?? ""), new Parameter("Name", Name));
-			return wert == null ? null : (DateTime?)DateTime.ParseExact(wert.ToString(), "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-		}
 	}
 }

@@ -50,7 +50,8 @@ namespace Tests
 
 			Updateserver.Einrichten();
 			Updateserver.Datei("upd.vendor.example/Dokumentation/News/News_GER_2.2.00.pdf");
-			Updateserver.Paket("updates.vendor.example/Datenbank/Datenbank 2.2.00", ("Skripte", "1_update.sql", "INSERT INTO urlaubsarten (aArt) VALUES ('aus Skript');\n$DLL_4$;\n"));
+			Updateserver.Paket("updates.vendor.example/Datenbank/Datenbank 2.2.00", ("Skripte", "1_update.sql", "INSERT INTO urlaubsarten (aArt) VALUES ('aus Skript');\n$DLL_4$;\n"),
+				("Skripte", "2_update.sql", "INSERT INTO urlaubsarten (aArt) VALUES ('danach');\n"));
 			Updateserver.Paket("updates.vendor.example/Patch/Stabil/Patch 2.2.00.03/Avenue 2.2.00.03", ("Avenue", "Avenue.exe", "AVENUE"));
 			Updateserver.Paket("updates.vendor.example/Patch/Stabil/Patch 2.2.00.03/Services 2.2.00.03", ("Dienst", "FenvitoServices.exe", "DIENST"));
 			Updateserver.Datei("updates.vendor.example/Formular/Formular 2.2.00/Formular_2_3_4_5_GER_Lohnzettel.rpt", "RPT1");
@@ -100,7 +101,7 @@ namespace Tests
 			Assert.True(File.Exists(Path.Combine(ordner, "db", "Datenbank 2.2.00", "1_update.sql")));
 			Assert.Equal(new[] { "2.2.00.03::1,2", "2.2.00.03::1" }, new[] { t1, t2 }.Select(t => t.Wert("SELECT CONCAT_WS(':', aAvenueZielVersion, aAvenueMinVersion, "
 				+ "(SELECT GROUP_CONCAT(SpracheID) FROM mandantensprache)) FROM mandant")).ToArray());
-			Assert.Equal(new[] { "2.2.00:aus Skript,GER,ENG:0-1-4,1-2-3", "2.2.00:aus Skript,GER:0-1-4,1-2-3" }, new[] { t1, t2 }.Select(t => t.Wert("SELECT CONCAT_WS(':', "
+			Assert.Equal(new[] { "2.2.00:aus Skript,danach,GER,ENG:0-1-4,1-2-3", "2.2.00:aus Skript,danach,GER:0-1-4,1-2-3" }, new[] { t1, t2 }.Select(t => t.Wert("SELECT CONCAT_WS(':', "
 				+ "(SELECT aFenvitoVersion FROM mandant), (SELECT GROUP_CONCAT(aArt ORDER BY UArtID) FROM urlaubsarten), (SELECT GROUP_CONCAT(CONCAT_WS('-', BereicheID, lft, rgt)) FROM bereiche))")).ToArray());
 			Assert.Equal("AVENUE", File.ReadAllText(Path.Combine(ordner, "avenue", "Avenue 2.2.00.03", "Avenue.exe")));
 			Assert.Equal(new[] { "Avenue 2.2.00.01", "Avenue 2.2.00.03" }, Directory.GetDirectories(Path.Combine(ordner, "avenue")).Select(Path.GetFileName).OrderBy(d => d).ToArray());

@@ -25,13 +25,13 @@ namespace Tests
 			return datei;
 		}
 
-		private int Update(string Skript, string Aufraeumen = null)
+		private int Update(string Aufraeumen, params string[] Skripte)
 		{
 			Generator2 generator = new Generator2(db.Db);
 			generator.Parsing += (s, e) => stufen.Add(e.Wert);
 			generator.Progress += (s, e) => fortschritt++;
 			return generator.Start_Update(Mandantendatenbank.Variablen(db.Name),
-				Aufraeumen == null ? new string[0] : new[] { Datei(Aufraeumen) }, new[] { Skript.StartsWith("/") ? Skript : Datei(Skript) });
+				Aufraeumen == null ? new string[0] : new[] { Datei(Aufraeumen) }, Array.ConvertAll(Skripte, s => s.StartsWith("/") ? s : Datei(s)));
 		}
 
 		[Fact]
@@ -52,14 +52,14 @@ namespace Tests
 		[Fact]
 		public void Start_Update_LiestKommentareTexteUndSchalter()
 		{
-			int ergebnis = Update("# Kommentar; mit 'Apostroph'\n-- noch einer\n/* mehrzeilig;\n   Kommentar */\n"
+			int ergebnis = Update(null, "# Kommentar; mit 'Apostroph'\n-- noch einer\n/* mehrzeilig;\n   Kommentar */\n"
 				+ "INSERT INTO mandant (aBezeichnung, aFenvitoVersion)\n  VALUES ('Semikolon; ''Apostroph'' \"Zitat\"', '2.1.00');\n"
 				+ "$IGNORE_1_EXCEPTION$ INSERT INTO fehlt (x) VALUES (1);\n"
-				+ "INSERT INTO mandant (aBezeichnung) VALUES (\"zweite\"); $DLL_4$;\n"
-				+ "$EXIT_SCRIPT$;\nINSERT INTO mandant (aBezeichnung) VALUES ('nie');\n");
+				+ "INSERT INTO mandant (aBezeichnung) VALUES (\"zweite\"); $DLL_4$;\n",
+				"INSERT INTO mandant (aBezeichnung) VALUES ('dritte');\n$EXIT_SCRIPT$;\nINSERT INTO mandant (aBezeichnung) VALUES ('nie');\n");
 
 			Assert.Equal(1, ergebnis);
-			Assert.Equal(new[] { "Semikolon; 'Apostroph' \"Zitat\"", "zweite" }, db.Spalte("SELECT aBezeichnung FROM mandant ORDER BY MandantID"));
+			Assert.Equal(new[] { "Semikolon; 'Apostroph' \"Zitat\"", "zweite", "dritte" }, db.Spalte("SELECT aBezeichnung FROM mandant ORDER BY MandantID"));
 			Assert.Equal(new[] { 0, 0, 4, 6 }, stufen);
 			Assert.True(fortschritt > 0);
 		}
@@ -71,17 +71,17 @@ namespace Tests
 				+ "INSERT INTO kind VALUES (1, 99);\nINSERT INTO mandant (aBezeichnung) VALUES ('danach');\n");
 			using (Protokoll protokoll = new Protokoll())
 			{
-				Assert.Equal(0, Dialog.Mit(() => Update(skript), Dialog.Knopf(DialogResult.Ignore)));
+				Assert.Equal(0, Dialog.Mit(() => Update(null, skript), Dialog.Knopf(DialogResult.Ignore)));
 				Assert.Contains("INSERT INTO kind VALUES (1, 99)", protokoll.Text);
 				Assert.Contains("LATEST FOREIGN KEY ERROR", protokoll.Text);
 			}
 			Assert.Equal(new[] { "danach" }, db.Spalte("SELECT aBezeichnung FROM mandant"));
 
 			db.Sql("DROP TABLE kind", "DELETE FROM mandant");
-			Assert.Equal(-1, Dialog.Mit(() => Update(skript, "INSERT INTO mandant (aBezeichnung) VALUES ('aufgeraeumt');"), Dialog.Knopf(DialogResult.Abort)));
+			Assert.Equal(-1, Dialog.Mit(() => Update("INSERT INTO mandant (aBezeichnung) VALUES ('aufgeraeumt');", skript), Dialog.Knopf(DialogResult.Abort)));
 			Assert.Equal(new[] { "aufgeraeumt" }, db.Spalte("SELECT aBezeichnung FROM mandant"));
 
-			Assert.Equal(-6, Dialog.Mit(() => Update("/fehlt/skript.sql"), Dialog.Knopf(DialogResult.Ignore)));
+			Assert.Equal(-6, Dialog.Mit(() => Update(null, "/fehlt/skript.sql"), Dialog.Knopf(DialogResult.Ignore)));
 		}
 	}
 }

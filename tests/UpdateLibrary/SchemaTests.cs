@@ -17,7 +17,7 @@ namespace Tests
 				+ "KEY ix_kunde (KundeID, dDatum), FULLTEXT KEY ft_text (aText), CONSTRAINT auftrag_ibfk_1 FOREIGN KEY (KundeID) REFERENCES kunde (KundeID) "
 				+ "ON DELETE SET NULL ON UPDATE CASCADE) ENGINE=InnoDB",
 			"INSERT INTO kunde (aName) VALUES ('A'), ('B')",
-			"CREATE VIEW v_auftrag AS SELECT a.AuftragID, k.aName FROM auftrag a JOIN kunde k ON k.KundeID = a.KundeID",
+			"CREATE VIEW v_auftrag AS SELECT a.AuftragID, k.aName, COUNT(*) AS n FROM auftrag a JOIN kunde k ON k.KundeID = a.KundeID GROUP BY a.AuftragID, k.aName",
 			"CREATE FUNCTION f_plus(a INT) RETURNS INT DETERMINISTIC COMMENT 'Addiert eins'\nBEGIN\n  RETURN a + 1;\nEND",
 			"CREATE PROCEDURE p_doppelt(IN a INT, OUT b INT) READS SQL DATA\nBEGIN\n  SELECT a * 2 INTO b;\nEND"
 		};
@@ -70,7 +70,7 @@ namespace Tests
 
 			ViewDef view = Assert.Single(schema.viewDef);
 			Assert.Equal("v_auftrag", view.Name);
-			Assert.Contains("from (`auftrag` `a` join `kunde` `k`", view.definition);
+			Assert.Contains("from(`auftrag` `a` join `kunde` `k`", view.definition);
 		}
 
 		[Fact]

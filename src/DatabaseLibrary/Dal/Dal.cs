@@ -59,16 +59,6 @@ namespace DatabaseLibrary.Dal
 		{
 			return new Condition(A.Sql + " <> " + DbTools.ValueToDBValue(B));
 		}
-
-		public override bool Equals(object obj)
-		{
-			return ReferenceEquals(this, obj);
-		}
-
-		public override int GetHashCode()
-		{
-			return Sql.GetHashCode();
-		}
 	}
 
 	public class Condition

@@ -56,8 +56,8 @@ namespace WindowsControlLibrary.Mandanten
 		/// Moves the characters in sb into sbSQL or sbJSON. When BScan is set and sb holds more
 		/// than two characters, $...$ commands are handled first: VAR and JSON switches are removed
 		/// from the text, $EXIT_SCRIPT$ stops the file, $DLL_n$ sets parser_cnt to the single digit
-		/// n and raises Parsing with it, and for other commands, with variable scanning on, every
-		/// key of prv_sl is replaced by its value.
+		/// n, and for other commands, with variable scanning on, every key of prv_sl is replaced by
+		/// its value.
 		/// </summary>
 		private bool Add_Phrase(bool BScan)
 		{
@@ -143,7 +143,6 @@ namespace WindowsControlLibrary.Mandanten
 								// Only one digit is read, so $DLL_12$ is not handled here, as
 								// sStr[i + 6] is not '$'.
 								this.parser_cnt = int.Parse(sStr[i + 5].ToString());
-								this.OnParsing(new ParserEventArgs(this.parser_cnt));
 								this.sb.Length = 0;
 								return false;
 							}
