@@ -87,9 +87,9 @@ namespace Tests
 			}
 			File.Delete(datei);
 			DokumentationManager.DownloadCurrentAsync(FenvitoDokumentation.News);
-			for (int i = 0; i < 100 && !File.Exists(datei); i++)
+			for (int i = 0; i < 100 && !(File.Exists(datei) && new FileInfo(datei).Length > 0); i++)
 				Thread.Sleep(100);
-			Assert.True(File.Exists(datei));
+			Assert.Equal("News_ENG_" + aktuell, File.ReadAllText(datei));
 
 			Updateserver.Einrichten("http://127.0.0.1:1");
 			DokumentationManager offline = News("en-US");

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using DatabaseLibrary;
@@ -69,27 +68,29 @@ namespace Tests
 		[Fact]
 		public void InitVersionPopupTimer_ZeigtWarnungenAlsPopup()
 		{
-			DownloadHelper.CheckAvenueVersion(mandant, CurrentAnwendung.Version, out string caption, out string text, out bool noetig);
-			DbConnection.Current = db.Db;
+			(int code, string ausgabe) = Prozess.Kind(typeof(VersionTests), nameof(PopupsZeigen), db.Name);
+			Assert.True(code == 0, ausgabe);
+		}
+
+		/// <summary>
+		/// Im Kindprozess: Monos WinForms zeigt nach den Popups eines anderen Threads keine weiteren
+		/// Dialoge des Prozesses mehr.
+		/// </summary>
+		public static int PopupsZeigen(string[] Argumente)
+		{
+			DbConnection.Current = Mandantendatenbank.Verbinden(Argumente[0]);
+			DownloadHelper.CheckAvenueVersion(new MandantEntry(DbConnection.Current, false), CurrentAnwendung.Version, out string caption, out string text, out bool noetig);
 			using (Protokoll protokoll = new Protokoll())
 			{
-				try
-				{
-					DownloadHelper.InitVersionPopupTimer(0);
-					Stopwatch uhr = Stopwatch.StartNew();
-					while (Application.OpenForms.Count < 2 && uhr.Elapsed.TotalSeconds < 20)
-						Thread.Sleep(100);
-					Assert.Contains("Popup: Im Patch-Kanal liegt ein wichtiger neuer Patch bereit.", protokoll.Text);
-					Assert.Contains(caption + ": " + text, protokoll.Text);
-					Assert.Equal(2, Application.OpenForms.Count);
-				}
-				finally
-				{
-					DbConnection.Current = null;
-					foreach (Form popup in Application.OpenForms.Cast<Form>().ToList())
-						popup.Invoke(new Action(popup.Close));
-				}
+				DownloadHelper.InitVersionPopupTimer(0);
+				Stopwatch uhr = Stopwatch.StartNew();
+				while (Application.OpenForms.Count < 2 && uhr.Elapsed.TotalSeconds < 20)
+					Thread.Sleep(100);
+				Assert.Contains("Popup: Im Patch-Kanal liegt ein wichtiger neuer Patch bereit.", protokoll.Text);
+				Assert.Contains(caption + ": " + text, protokoll.Text);
+				Assert.Equal(2, Application.OpenForms.Count);
 			}
+			return 0;
 		}
 	}
 }
