@@ -8,11 +8,14 @@ namespace Daten
 	/// <summary>
 	/// Meldungen an den Anwender. Jede Meldung wird mit Trace.WriteLine protokolliert; Protocol
 	/// sammelt sie außerdem im ProtokollCache, MessageBox zeigt sie als Dialog und liefert die
-	/// Antwort, Popup zeigt sie, ohne den Aufrufer anzuhalten. Ohne Angabe gehen Fragen als Dialog
-	/// und alle anderen Meldungen ins Protokoll.
+	/// Antwort, Popup zeigt sie, ohne den Aufrufer anzuhalten; mehrere Popups erscheinen nacheinander,
+	/// das nächste, sobald das vorige geschlossen ist. Ohne Angabe gehen Fragen als Dialog und alle
+	/// anderen Meldungen ins Protokoll.
 	/// </summary>
 	public static class VerweisManager
 	{
+		private static readonly object popupSperre = new object();
+
 		public static MessageOption SendMessage(string Message)
 		{
 			return SendMessage(Message, null, null, null, null, null);
@@ -35,7 +38,13 @@ namespace Daten
 				: MessageType == Daten.MessageType.Question ? MessageBoxIcon.Question : MessageBoxIcon.None;
 			if (ausgabe.HasFlag(MessageOutput.Popup))
 			{
-				new Thread(() => MessageBox.Show(Message, Caption ?? "", MessageBoxButtons.OK, symbol)) { IsBackground = true }.Start();
+				new Thread(() =>
+				{
+					lock (popupSperre)
+					{
+						MessageBox.Show(Message, Caption ?? "", MessageBoxButtons.OK, symbol);
+					}
+				}) { IsBackground = true }.Start();
 			}
 			if (!ausgabe.HasFlag(MessageOutput.MessageBox))
 			{

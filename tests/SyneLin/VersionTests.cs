@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using DatabaseLibrary;
@@ -83,14 +84,25 @@ namespace Tests
 			using (Protokoll protokoll = new Protokoll())
 			{
 				DownloadHelper.InitVersionPopupTimer(0);
-				Stopwatch uhr = Stopwatch.StartNew();
-				while (Application.OpenForms.Count < 2 && uhr.Elapsed.TotalSeconds < 20)
-					Thread.Sleep(100);
+				Form erstes = EinzigesPopup(null);
+				Form zweites = EinzigesPopup(erstes);
+				Assert.Equal(new[] { "", caption }, new[] { erstes.Text, zweites.Text }.OrderBy(t => t));
 				Assert.Contains("Popup: Im Patch-Kanal liegt ein wichtiger neuer Patch bereit.", protokoll.Text);
 				Assert.Contains(caption + ": " + text, protokoll.Text);
-				Assert.Equal(2, Application.OpenForms.Count);
 			}
 			return 0;
+		}
+
+		private static Form EinzigesPopup(Form Voriges)
+		{
+			Stopwatch uhr = Stopwatch.StartNew();
+			while ((Application.OpenForms.Count == 0 || Application.OpenForms[0] == Voriges) && uhr.Elapsed.TotalSeconds < 20)
+				Thread.Sleep(100);
+			Thread.Sleep(1000);
+			Form popup = Assert.Single(Application.OpenForms.Cast<Form>());
+			Assert.NotSame(Voriges, popup);
+			popup.Invoke(new Action(popup.Close));
+			return popup;
 		}
 	}
 }
