@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
+using Microsoft.Win32;
 using DatabaseLibrary;
 using DatabaseLibrary.JSON;
 using static DatabaseLibrary.JSON.ZJson;
@@ -182,8 +183,8 @@ namespace UpdateLibrary
                 foreach (string itms in ObjectPool)
                 {
                     pdli.BeginIncrement(itms);
-                    // ist der Tabellenname ein View?
-                    if (itms.StartsWith("v_") || itms.StartsWith("view_"))
+                    // ist der Tabellenname ein View? (nur wenn die Abfrage den Typ nicht nennt)
+                    if (lstlen != 2 && (itms.StartsWith("v_") || itms.StartsWith("view_")))
                     {
                         cvp++;
                         if (ViewPool == null)
@@ -261,7 +262,7 @@ namespace UpdateLibrary
                     int cnt = 0;
                     char c = (char)DatabaseDef.Table_Tag;
 
-                    byte b = vers_ht[c];
+                    vers_ht.TryGetValue(c, out byte b);
                     if (vers_ht.ContainsKey(c) && DatabaseDef.TableDef_Vers == b)
                     { 
                         // Serialisierungs-Format ist aktuell
@@ -320,6 +321,9 @@ namespace UpdateLibrary
 
                         DatabaseDef o = (DatabaseDef)Formatter.Deserialize(ms);
                         this.tblDef = o.tblDef;
+                        this.viewDef = o.viewDef;
+                        this.funcDef = o.funcDef;
+                        this.procDef = o.procDef;
                     }
                     else
                     {
@@ -703,8 +707,15 @@ namespace UpdateLibrary
         {
             if (null == dbConnB)
             {
-                DatabaseLibrary.DbConnectionRaw dcrB = new DatabaseLibrary.DbConnectionRaw("mand1", "localhost", 3306, "root", "");
-                dbConnB = new DatabaseLibrary.DbConnection(dcrB);
+                // Anmeldung aus HKCU\SOFTWARE\Valnefen\FENVITO: Server, Port, User und Password (verschlüsselt)
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Valnefen\FENVITO"))
+                {
+                    string passwort = key?.GetValue("Password") as string;
+                    DatabaseLibrary.DbConnectionRaw dcrB = new DatabaseLibrary.DbConnectionRaw("mand1", key?.GetValue("Server", "localhost") as string,
+                        Convert.ToUInt32(key?.GetValue("Port", 3306) ?? 3306), key?.GetValue("User", "root") as string ?? "root",
+                        passwort == null ? "" : Fenvito.Security.Basis.PublicCryptoClass.DecryptStringBase64(passwort));
+                    dbConnB = new DatabaseLibrary.DbConnection(dcrB);
+                }
             }
 
             zdtB = new FenvitoDataTable(dbConnB, "urlaubsarten", "SELECT * FROM urlaubsarten", a_cd, "UArtID");
@@ -735,7 +746,8 @@ namespace UpdateLibrary
                     if (Ajson.IsEmpty)
                     {
                         zdtB[sto] = (int)RecStats.REC_OKEY;
-                        next++;    // diesen Schubs nochmal von oben machen
+                        if (status != (int)RecStats.REC_OKEY)
+                            next++;    // diesen Schubs nochmal von oben machen
                         zdtB.Next();
                         continue;
                     }
@@ -788,7 +800,7 @@ namespace UpdateLibrary
                     // lege eine neue Zeile an
                     zdtB.AddRow();
                     zdtB[sto] = (int)RecStats.REC_NEW;
-                    zdtB[jso] = A.value;
+                    zdtB[jso] = new ZJson(master, A.value);
                     zdtB[A.fieldname] = A.value;
                     // lege noch die aux Felder an
                     foreach (string keys in A.fields.Keys)
@@ -863,7 +875,8 @@ namespace UpdateLibrary
                 // okay, jetzt wird es ernst: die Elemente auffüllen
                 // überall wo es keinen eigenen Wert gibt, wird der DefaultWert gesetzt;
                 // der Default-Eintrag wird aus der Liste entfernt, sonst haben wir ihn zweimal.
-                strL1tmpl.RemoveAt(p_default);
+                if (null != defTmpl)
+                    strL1tmpl.RemoveAt(p_default);
 
                 // jetzt die Übrigen überprüfen
 
@@ -871,23 +884,23 @@ namespace UpdateLibrary
                 {
                     if (!Tmpl.autoInc.HasValue)
                     {
-                        Tmpl.autoInc = null == defTmpl.autoInc || !defTmpl.autoInc.HasValue || defTmpl.autoInc.Value;
+                        Tmpl.autoInc = null == defTmpl?.autoInc || !defTmpl.autoInc.HasValue || defTmpl.autoInc.Value;
                     }
 
                     if (!Tmpl.newRows.HasValue)
                     {
-                        Tmpl.newRows = null == defTmpl.newRows || !defTmpl.newRows.HasValue || defTmpl.newRows.Value;
+                        Tmpl.newRows = null == defTmpl?.newRows || !defTmpl.newRows.HasValue || defTmpl.newRows.Value;
                     }
 
                     if (!Tmpl.strCmp.HasValue)
                     {
-                        Tmpl.strCmp = null == defTmpl.strCmp || !defTmpl.strCmp.HasValue 
+                        Tmpl.strCmp = null == defTmpl?.strCmp || !defTmpl.strCmp.HasValue 
                             ? StringComparison.OrdinalIgnoreCase : defTmpl.strCmp.Value;
                     } 
 
                     if (!Tmpl.strL2.overwrite.HasValue)
                     {
-                        Tmpl.strL2.overwrite = null == defTmpl.strL2.overwrite || !defTmpl.strL2.overwrite.HasValue 
+                        Tmpl.strL2.overwrite = null == defTmpl?.strL2.overwrite || !defTmpl.strL2.overwrite.HasValue 
                             || defTmpl.strL2.overwrite.Value;
                     }
 

@@ -261,8 +261,8 @@ namespace UpdateLibrary
     public static string Cleaner(string S)
     {
       // Strips one pair of surrounding quote characters; the pair may mix ' and `, and a
-      // single-character string stays unchanged only because both checks would then hit index 0.
-      if (S.IndexOfAny(cc) == 0 && S.LastIndexOfAny(cc) == S.Length-1)
+      // single-character string stays unchanged.
+      if (S.Length > 1 && S.IndexOfAny(cc) == 0 && S.LastIndexOfAny(cc) == S.Length-1)
       {
         return S.Substring(1, S.Length-2);
       }
@@ -496,7 +496,7 @@ namespace UpdateLibrary
       {
         int Offset = 0;
 
-        if (Encoding.Default.GetString(Buffer_Raw, 22 +  1, 14) == "__UpdateLibrary__,")         // Der neue XML-Serialisierer schreibt den Assemblynamen mit da rein.
+        if (Encoding.Default.GetString(Buffer_Raw, 22 +  1, 14) == "UpdateLibrary,")           // Der neue XML-Serialisierer schreibt den Assemblynamen mit da rein.
         {
           Offset = Buffer_Raw[22] + 22 + 1;                                                    // Wieder +1 weil ganz unten für Read auch Länge-1
 

@@ -22,8 +22,7 @@ namespace UpdateLibrary
         public Support(long Version)
         {
             version = Version;
-            // Holds seven slots, stages 0 to 6. A method whose name places it at index 7 would
-            // throw IndexOutOfRange here.
+            // Holds seven slots, stages 0 to 6.
             miArray = new MethodInfo[7];
             
             MethodInfo[] methods=typeof(Support).GetMethods(BindingFlags.DeclaredOnly|BindingFlags.Instance|BindingFlags.NonPublic);
@@ -39,7 +38,7 @@ namespace UpdateLibrary
                     // the six-digit suffix. For "Stufe_4_020000" that is '4', and subtracting the
                     // char code 48 gives 4.
                     int i = Convert.ToInt32(s[s.Length - 8]) - 48;
-                    if (i >= 0 && i <= 7)
+                    if (i >= 0 && i <= 6)
                         {
                         miArray[i] = mi;
                         }
@@ -66,7 +65,7 @@ namespace UpdateLibrary
         /// </summary>
         public bool DoAction(int Stufe)
             {
-            if (Stufe < 0 || Stufe > 7 || miArray[Stufe] == null)
+            if (Stufe < 0 || Stufe > 6 || miArray[Stufe] == null)
                 return true;
 
             try

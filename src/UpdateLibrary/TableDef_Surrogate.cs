@@ -46,8 +46,9 @@ namespace UpdateLibrary
                         throw (new SerializationException("TableDef V0: 7 Member erwartet und "+Info.MemberCount+" Member übergeben."));
                     break;
                 case 1:
-                    if (Info.MemberCount != 999)
-                        throw (new SerializationException("TableDef V1: 999 Member erwartet und " + Info.MemberCount + " Member übergeben."));
+                    // Version 1 data adds the collation, so it has eight members.
+                    if (Info.MemberCount != 8)
+                        throw (new SerializationException("TableDef V1: 8 Member erwartet und " + Info.MemberCount + " Member übergeben."));
                     break;
                 }
 

@@ -225,7 +225,7 @@ namespace UpdateLibrary
                         else if (t.StartsWith("CHARACTER"))
                             {
                             cctrl++;
-                            Charset = words[cctrl].Remove(0, t.IndexOf('=') + 1).Trim();
+                            Charset = words[cctrl].Remove(0, words[cctrl].IndexOf('=') + 1).Trim();
                             if (words.Length - 1 > cctrl) cctrl++;
                             t = words[cctrl].ToUpper();
                             }

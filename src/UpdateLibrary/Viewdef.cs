@@ -98,6 +98,7 @@ namespace UpdateLibrary
                         int wco_index;
                         // The tail is "WITH CHECK OPTION;" or "WITH LOCAL/CASCADED CHECK OPTION;",
                         // which is 3 or 4 tokens before the end. The ';' sticks to the last token.
+                        // A plain check option is a cascaded one.
                         if (String.Compare(sa[sa.Length-3], "WITH", true) == 0)
                             wco_index=3;
                         else if (String.Compare(sa[sa.Length-4], "WITH", true) == 0)
@@ -105,7 +106,7 @@ namespace UpdateLibrary
                         else
                             wco_index=0;
                         if (wco_index != 0)
-                            check_option = sa[sa.Length-wco_index+1].ToUpper();
+                            check_option = wco_index == 3 ? "CASCADED" : sa[sa.Length-wco_index+1].ToUpper();
                         for (int j=i; j < sa.Length-wco_index; j++)
                             {
                             if (j == i)
@@ -173,6 +174,7 @@ namespace UpdateLibrary
         public static string[] Spliddor(string S, int Klammern)
             {
             bool apo = false;
+            char quote = '\0';
             int par=0;
             ArrayList hm=new ArrayList(); //Klammern
 
@@ -234,7 +236,10 @@ namespace UpdateLibrary
                     if (par <= Klammern)
                         {
                         if (sb.Length > 0)
+                            {
                             hm.Add(sb.ToString());
+                            sb.Length=0;
+                            }
                         hm.Add(cur.ToString());
                         }
                     else
@@ -263,10 +268,14 @@ namespace UpdateLibrary
                     continue;
                     } //if
 
-                // One flag for all three quote kinds, so a quote of one kind closes a quote of
-                // another.
+                // A quote is closed only by the same kind of quote that opened it.
                 if (cur=='`'  ||  cur=='\''  ||  cur=='"')
-                    apo = !apo;
+                    {
+                    if (!apo)
+                        quote = cur;
+                    if (cur == quote)
+                        apo = !apo;
+                    }
                 sb.Append(cur);
               } //for(ramdom)
             if (sb.Length>0)

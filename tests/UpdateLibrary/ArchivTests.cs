@@ -16,7 +16,7 @@ namespace Tests
 
 		public ArchivTests()
 		{
-			db.Sql(SchemaTests.Beispiel[0], SchemaTests.Beispiel[1]);
+			db.Sql(SchemaTests.Beispiel[0], SchemaTests.Beispiel[1], SchemaTests.Beispiel[3]);
 		}
 
 		public void Dispose()
@@ -40,6 +40,7 @@ namespace Tests
 			string[] teile = ausgabe.Split(new[] { "-- Archiv (LoadStream: 0)" }, StringSplitOptions.None);
 			Assert.Equal(2, teile.Length);
 			Assert.Contains("CREATE TABLE `auftrag`", teile[1]);
+			Assert.Contains("VIEW `v_auftrag`", teile[1]);
 			Assert.Equal(Tabellen(teile[0]), Tabellen(teile[1]));
 			byte[] archiv = File.ReadAllBytes(Path.Combine(ordner, "Database", "Datenbank 4.0.00", "DBUpdate_4-0-00_test_archiv.bzx"));
 			Assert.Equal(new byte[] { 0xC5, 0xDE, 1, 12, (byte)'y', 4, (byte)'D', 1, (byte)'T', 1, (byte)'F', 1, (byte)'K', 1, (byte)'C', 1, (byte)'B', (byte)'Z', (byte)'h' },
@@ -99,6 +100,18 @@ namespace Tests
 			string gelesen = string.Concat(geladen.tblDef.Select(t => t.Create_Script()));
 			Console.WriteLine(gelesen);
 			return erwartet == gelesen ? 0 : 2;
+		}
+
+		[Fact]
+		public void TableDefSurrogate_LiestVersion1()
+		{
+			TableDef tabelle = new TableDef("CREATE TABLE `t` (\n  `a` int(11) NOT NULL\n) ENGINE=InnoDB DEFAULT CHARSET=latin1 COLLATE=latin1_german1_ci");
+			SurrogateSelector selector = new SurrogateSelector();
+			selector.AddSurrogate(typeof(TableDef), new StreamingContext(StreamingContextStates.All), new TableDef_Surrogate(1));
+			MemoryStream daten = new MemoryStream();
+			new BinaryFormatter().Serialize(daten, tabelle);
+			daten.Position = 0;
+			Assert.Equal("latin1_german1_ci", ((TableDef)new BinaryFormatter { SurrogateSelector = selector }.Deserialize(daten)).Collation);
 		}
 
 		/// <summary>

@@ -19,7 +19,8 @@ namespace Tests
 			"INSERT INTO kunde (aName) VALUES ('A'), ('B')",
 			"CREATE VIEW v_auftrag AS SELECT a.AuftragID, k.aName, COUNT(*) AS n FROM auftrag a JOIN kunde k ON k.KundeID = a.KundeID GROUP BY a.AuftragID, k.aName",
 			"CREATE FUNCTION f_plus(a INT) RETURNS INT DETERMINISTIC COMMENT 'Addiert eins'\nBEGIN\n  RETURN a + 1;\nEND",
-			"CREATE PROCEDURE p_doppelt(IN a INT, OUT b INT) READS SQL DATA\nBEGIN\n  SELECT a * 2 INTO b;\nEND"
+			"CREATE PROCEDURE p_doppelt(IN a INT, OUT b INT) READS SQL DATA\nBEGIN\n  SELECT a * 2 INTO b;\nEND",
+			"CREATE TABLE v_alt (a INT)"
 		};
 
 		private readonly Mandantendatenbank quelle = new Mandantendatenbank("test_schema");
@@ -71,6 +72,9 @@ namespace Tests
 			ViewDef view = Assert.Single(schema.viewDef);
 			Assert.Equal("v_auftrag", view.Name);
 			Assert.Contains("from(`auftrag` `a` join `kunde` `k`", view.definition);
+			Assert.True(schema.sl_tblDef.ContainsKey("v_alt"));
+			Assert.Equal(new[] { "(", "a", "b", ")" }, ViewDef.Spliddor("(a b)", 1));
+			Assert.Equal("utf8mb4", new TableDef(auftrag.Create_Script()).Charset);
 		}
 
 		[Fact]
@@ -95,6 +99,7 @@ namespace Tests
 			ziel.Sql(auftrag.Rename_Script(), schema.viewDef[0].Create_Script());
 			Assert.Equal("0", ziel.Wert("SELECT COUNT(*) FROM v_auftrag"));
 			ziel.Sql(schema.viewDef[0].Drop_Script(), auftrag.Drop_Script());
+			ziel.Sql(new ViewDef("CREATE ALGORITHM=UNDEFINED VIEW `v_kunde` AS select `aName` from `kunde` WITH CHECK OPTION").Create_Script());
 			Assert.Null(ziel.Wert("SHOW TABLES LIKE 'auftrag'"));
 
 			FunctionDef f = new FunctionDef(quelle.Db, "f_plus");

@@ -1,3 +1,5 @@
+using System;
+using System.Threading.Tasks;
 using UpdateLibrary;
 using Xunit;
 
@@ -12,6 +14,7 @@ namespace Tests
 			Assert.True(support.Aktiv(4));
 			Assert.Equal("DLL_4 Update 'Bereiche' für Postbuch", support.GetDescription(4));
 			Assert.True(support.DoAction(5));
+			Assert.True(support.DoAction(7));
 			Assert.False(new Support(2010000).Aktiv(4));
 		}
 
@@ -30,17 +33,22 @@ namespace Tests
 		}
 
 		[Fact]
-		public void Prepper_LegtJahresurlaubAnUndErgaenztSonderurlaub()
+		public async Task Prepper_LegtJahresurlaubAnUndErgaenztSonderurlaub()
 		{
 			using (Mandantendatenbank db = new Mandantendatenbank("mand1"))
 			{
-				db.Sql("INSERT INTO urlaubsarten (UArtID, aArt) VALUES (5, 'Sonderurlaub')");
+				db.Sql("INSERT INTO urlaubsarten (UArtID, aArt) VALUES (4, ''), (5, 'Sonderurlaub')");
 				DatabaseDef.strukky[] eintraege = DatabaseDef.Django();
 
 				Assert.Equal(new[] { "aArt", "aArt" }, new[] { eintraege[0].fieldname, eintraege[1].fieldname });
-				DatabaseDef.Prepper(eintraege[0], eintraege[1]);
-				DatabaseDef.Prepper(eintraege[1], eintraege[0]);
-				Assert.Equal(new[] { "5:" + eintraege[1].value, "6:" + eintraege[0].value }, db.Spalte("SELECT CONCAT(UArtID, ':', aArt) FROM urlaubsarten ORDER BY UArtID"));
+				Task prepper = Task.Run(() =>
+				{
+					DatabaseDef.Prepper(eintraege[0], eintraege[1]);
+					DatabaseDef.Prepper(eintraege[1], eintraege[0]);
+				});
+				Assert.Same(prepper, await Task.WhenAny(prepper, Task.Delay(TimeSpan.FromSeconds(30))));
+				await prepper;
+				Assert.Equal(new[] { "4:", "5:" + eintraege[1].value, "6:" + eintraege[0].value }, db.Spalte("SELECT CONCAT(UArtID, ':', aArt) FROM urlaubsarten ORDER BY UArtID"));
 			}
 		}
 	}
