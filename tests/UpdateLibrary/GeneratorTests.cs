@@ -55,11 +55,12 @@ namespace Tests
 			int ergebnis = Update(null, "# Kommentar; mit 'Apostroph'\n-- noch einer\n/* mehrzeilig;\n   Kommentar */\n"
 				+ "INSERT INTO mandant (aBezeichnung, aFenvitoVersion)\n  VALUES ('Semikolon; ''Apostroph'' \"Zitat\"', '2.1.00');\n"
 				+ "$IGNORE_1_EXCEPTION$ INSERT INTO fehlt (x) VALUES (1);\n"
+				+ "$IGNORE_1_EXCEPTION$; INSERT INTO fehlt (x) VALUES (1); INSERT INTO mandant (aBezeichnung) VALUES ('gleiche Zeile');\n"
 				+ "INSERT INTO mandant (aBezeichnung) VALUES (\"zweite\"); $DLL_4$;\n",
 				"INSERT INTO mandant (aBezeichnung) VALUES ('dritte');\n$EXIT_SCRIPT$;\nINSERT INTO mandant (aBezeichnung) VALUES ('nie');\n");
 
 			Assert.Equal(1, ergebnis);
-			Assert.Equal(new[] { "Semikolon; 'Apostroph' \"Zitat\"", "zweite", "dritte" }, db.Spalte("SELECT aBezeichnung FROM mandant ORDER BY MandantID"));
+			Assert.Equal(new[] { "Semikolon; 'Apostroph' \"Zitat\"", "gleiche Zeile", "zweite", "dritte" }, db.Spalte("SELECT aBezeichnung FROM mandant ORDER BY MandantID"));
 			Assert.Equal(new[] { 0, 0, 4, 6 }, stufen);
 			Assert.True(fortschritt > 0);
 		}

@@ -66,7 +66,8 @@ namespace Tests
 		[Fact]
 		public void JsonBlock_MitFehler_ZeigtFehlerUndSchreibtSqlLog()
 		{
-			string skript = "$JSON_BEGIN$\n{\"tablename\":\"urlaubsarten\",\"updField\":\"aFehlt\",\"refFields\":[\"aArt\"],\"uniKeys\":[\"UArtID\"],\"strL2\":[]}\n$JSON_END$\n";
+			string skript = "$JSON_BEGIN$\n{\"tablename\":\"urlaubsarten\",\"updField\":\"aFehlt\",\"refFields\":[\"aArt\"],\"uniKeys\":[\"UArtID\"],\"strL2\":[]}\n$JSON_NEXT$\n"
+				+ "{\"tablename\":\"urlaubsarten\",\"updField\":\"aArt\",\"refFields\":[\"aArt\"],\"uniKeys\":[\"UArtID\"],\"strL2\":[" + Eintrag("Bildungsurlaub", "Educational leave", "", false) + "]}\n$JSON_END$\n";
 			using (Protokoll protokoll = new Protokoll())
 			{
 				Assert.Equal(-1, Dialog.Mit(() => new Generator2(db.Db).Start_Update(Mandantendatenbank.Variablen(db.Name), new string[0],
@@ -74,6 +75,7 @@ namespace Tests
 				Assert.Contains("Unknown column 'aFehlt'", protokoll.Text);
 				Assert.Contains("Quelle: JSON-Datei", protokoll.Text);
 				Assert.Contains("SELECT `aArt`,`aFehlt`,`UArtID` FROM urlaubsarten", db.Db.Datenbankverbindung.GetCommandStrings());
+				Assert.Equal("2", db.Wert("SELECT COUNT(*) FROM urlaubsarten"));
 			}
 		}
 

@@ -669,6 +669,11 @@ namespace WindowsControlLibrary.Mandanten
 											this.sbSQL.Length = 0;
 											this.sb.Length = 0;
 											sLine = "";
+											// Abort in the error dialog ends the file before the next block.
+											if (this.sql_err != 0)
+											{
+												break;
+											}
 										}
 										else if (test == "$JSON_END$" || test == "$JSON_OFF$")
 										{
@@ -803,11 +808,13 @@ namespace WindowsControlLibrary.Mandanten
 							{
 								bIgnore = true;
 								sChr1 = sChr1.Substring("$IGNORE_1_EXCEPTION$".Length).TrimStart(' ');
-								sExec = "";
-								sLine = "";
 
+								// The keyword alone applies to the next statement; the rest of the line is
+								// read on.
 								if (sChr1.Trim() == "")
 								{
+									sLine = sExec;
+									sExec = "";
 									continue;
 								}
 							}
@@ -862,6 +869,13 @@ namespace WindowsControlLibrary.Mandanten
 								sExec = "";
 								continue;
 							}
+						}
+						// An empty statement (";;" or only a switch) goes on with the rest of the line.
+						else if (sExec != "" && !bJSONScan)
+						{
+							sLine = sExec;
+							sExec = "";
+							continue;
 						}
 
 						// *** Wenn nur Multizeiler wegen eines Strings, dann neue Zeile human-like lesen... ***
