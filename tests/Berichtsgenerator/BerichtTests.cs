@@ -75,6 +75,11 @@ namespace Tests
 				+ "FROM tablejoin j LEFT JOIN tablejoin v ON v.TableJoinID = j.JoinTableID ORDER BY j.TableJoinID"));
 			Assert.Equal(new[] { "k:80:3:A:A:M:M", "a:70:1:100:100,00::" }, ziel.Spalte("SELECT CONCAT_WS(':', j.aAlias, f.FieldID, f.eConditionType, f.aWert1, f.aAnzeigeWert1, f.aWert2, f.aAnzeigeWert2) "
 				+ "FROM filtercondition f JOIN tablejoin j ON j.TableJoinID = f.TableID AND j.BenutzerReportID = f.BenutzerReportID ORDER BY f.FilterConditionID"));
+
+			quelle.Sql("INSERT INTO benutzerreport (BenutzerReportID, aBezeichnung, ModulID) VALUES (6, 'Ohne Tabellen', 2)");
+			Assert.Equal(1, Dialog.Mit(() => new XMLExport().ExportReport(quelle.Db, 6), Dialog.Datei(datei + "_leer")));
+			Assert.Equal(1, new XMLExport().ImportReport(ziel.Db, File.ReadAllText(datei + "_leer.xbr")));
+			Assert.Equal("2", ziel.Wert("SELECT COUNT(*) FROM benutzerreport"));
 		}
 
 		[Fact]

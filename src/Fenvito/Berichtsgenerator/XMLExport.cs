@@ -191,9 +191,9 @@ namespace Fenvito.Berichtsgenerator
 			query.Select(tbt.aTabellenName, tbt.TabelleID);
 			query.From(tbt);
 			query.LeftJoin(tjt, tjt.TabelleID == tbt.TabelleID);
-			// Also includes tables that only filter conditions refer to, so conditions on tables
-			// outside the joins still find their table row.
-			query.LeftJoin(fct, fct.TableID == tjt.TabelleID);
+			// Also joins the filter conditions, whose TableID holds the ID of the table join they
+			// belong to.
+			query.LeftJoin(fct, fct.TableID == tjt.TableJoinID);
 			query.Where(tjt.BenutzerReportID == ReportTableID | fct.BenutzerReportID == ReportTableID);
 			query.OrderBy(tbt.TabelleID, DatabaseLibrary.Dal.SortOrder.Ascending);
 
@@ -325,8 +325,10 @@ namespace Fenvito.Berichtsgenerator
 				ds.WriteXml(fileName, XmlWriteMode.WriteSchema);
 				return 1;
 			}
-			catch
+			catch (Exception ex)
 			{
+				errorMsg = ex.Message;
+				System.Diagnostics.Trace.WriteLine(errorMsg);
 				return -1;
 			}
 		}
@@ -379,7 +381,13 @@ namespace Fenvito.Berichtsgenerator
 			}
 
 			// Reads only the Header table first so FormatVersion is known before the full schema
-			// is built; a file without a header row throws here.
+			// is built; a file without a header row is a read error.
+			if (tbl.Rows.Count == 0)
+			{
+				errorMsg = "Die Datei enthält keinen Header.";
+				System.Diagnostics.Trace.WriteLine(errorMsg);
+				return -1;
+			}
 			var formatVersion = Convert.ToInt32(tbl.Rows[0]["FormatVersion"]);
 			CreateDataTables(formatVersion);
 
@@ -415,14 +423,14 @@ namespace Fenvito.Berichtsgenerator
 
 			var dtConditions = ds.Tables["Conditions"];
 
-			var sb = new StringBuilder("(");
+			var sb = new StringBuilder("(NULL,");
 			// ZIEL-Tabellen ermitteln
 			foreach (DataRow row in dtTables.Rows)
 			{
 				sb.AppendFormat("'{0}',", EscapeSqlText(row["Name"].ToString()));
 			}
-			// Replaces the trailing comma with the closing bracket; with no Tables rows this
-			// overwrites the opening bracket and gives "IN )".
+			// Replaces the trailing comma with the closing bracket; the NULL keeps the list valid
+			// when the file has no Tables rows.
 			sb[sb.Length-1] = ')';
 			var dtTabellen = new FenvitoDataTable(Dbc, "SELECT TabelleID, aTabellenName FROM tabelle WHERE aTabellenName IN " + sb.ToString());
 
@@ -456,9 +464,8 @@ namespace Fenvito.Berichtsgenerator
 				int dbid;
 				if (TableMap.TryGetValue((int) row[dcFld_TblID], out dbid))
 				{
-					// LIKE with the escaped name; a name holding % or _ can also match other
-					// fields. Only the first row read is used.
-					using (var reader = Dbc.getResultReaderEx("SELECT DatenbankfeldID,TabelleID FROM datenbankfelder WHERE aFeld LIKE '" + EscapeSqlText(row["Name"]?.ToString()) + "' AND TabelleID=" + dbid.ToString()))
+					// Compared with the escaped name. Only the first row read is used.
+					using (var reader = Dbc.getResultReaderEx("SELECT DatenbankfeldID,TabelleID FROM datenbankfelder WHERE aFeld = '" + EscapeSqlText(row["Name"]?.ToString()) + "' AND TabelleID=" + dbid.ToString()))
 					{
 						if (reader.Read())
 						{
@@ -632,9 +639,11 @@ namespace Fenvito.Berichtsgenerator
 				}
 				Dbc.Commit_OBSOLETE();
 			}
-			catch
+			catch (Exception ex)
 			{
 				Dbc.Rollback_OBSOLETE();
+				errorMsg = ex.Message;
+				System.Diagnostics.Trace.WriteLine(errorMsg);
 				return -1;
 			}
 			return 1;
