@@ -67,7 +67,7 @@ namespace SyneLin
                     upds = new List<UpdElement>();
                     // Only files with this documentation type's UniqueKey prefix are used, because
                     // every type shares one LocalDirectory.
-                    foreach (string file in Directory.GetFiles(LocalDirectory).Select(s => Path.GetFileName(s)).Where(w => w.StartsWith($"{FenvitoDokumentation.UniqueKey}_")).ToList())
+                    foreach (string file in (Directory.Exists(LocalDirectory) ? Directory.GetFiles(LocalDirectory) : new string[0]).Select(s => Path.GetFileName(s)).Where(w => w.StartsWith($"{FenvitoDokumentation.UniqueKey}_")).ToList())
                     {
                         try
                         {
@@ -109,8 +109,6 @@ namespace SyneLin
             {
                 try
                 {
-                    // Directory.GetFiles throws if LocalDirectory does not exist yet. That
-                    // exception leaves this catch block and reaches the caller.
                     List<UpdElement> upds = UpdHelper.BrowseExternDirectory(ExternUPD, ElementPattern, UrlErgänzen);
                     RequestError = null;
 

@@ -273,13 +273,14 @@ namespace SyneLin
                         bool flag = fileInfo != null && fileInfo.Exists;
                         // Entries of the OPT package carry no size and are always offered to the
                         // downloader first; the old file is used only if the downloader did not
-                        // create the target.
+                        // create the target. A file under Login is copied, so it stays in the live
+                        // folder.
                         if (indexEntry.Paket == DownloadHelper.IndexEntry.OptPaket)
                         {
                             fileDownloader(indexEntry, path);
                             if (!File.Exists(path) && flag)
                             {
-                                if (this.vorlageDirectory == this.backupDirectory)
+                                if (this.vorlageDirectory == this.backupDirectory && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(text))))
                                 {
                                     fileInfo.MoveTo(path);
                                 }

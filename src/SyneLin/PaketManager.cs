@@ -126,6 +126,7 @@ namespace SyneLin
 								string downloadedZip = Path.GetTempFileName();
 								UpdHelper.DownloadFile($"{Paket.UpdElement.Url}/{indexEntry.Paket}.zip", downloadedZip);
 								ExtractZipFile(downloadedZip, zielDirectory);
+								File.Delete(downloadedZip);
 
 								handledPakets.Add(indexEntry.Paket);
 								VerweisManager.SendMessage("Paket " + indexEntry.Paket + " von '" + Paket.UpdElement.Url + "' heruntergeladen.");
@@ -147,7 +148,7 @@ namespace SyneLin
 
 		private void ExtractZipFile(string ZipFile, string TargetDirectory)
 		{
-			ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(ZipFile);
+			using ZipArchive archive = System.IO.Compression.ZipFile.OpenRead(ZipFile);
 			string baseDirectory = Path.GetFullPath(TargetDirectory);
 			if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
 				baseDirectory += Path.DirectorySeparatorChar;
@@ -371,9 +372,10 @@ namespace SyneLin
 									try
 									{
 										// Import
-										string intemediate = Path.GetTempFileName() + ".xml.bz2";
+										string intemediate = Path.GetTempFileName();
 										UpdHelper.DownloadFile(e.Url, intemediate);
 										sprachImport.Import(ProgressDialog, intemediate, out _);
+										File.Delete(intemediate);
 									}
 									catch (Exception exp)
 									{
@@ -449,6 +451,7 @@ namespace SyneLin
 										}
 
 										importFormular.Save();
+										File.Delete(temporaryDownload);
 									}
 									catch (Exception exp)
 									{

@@ -59,7 +59,7 @@ namespace SyneLin
 			if (!IsInstallerPc) return ServiceStatus.InstalledOtherPC;
 			try
 			{
-				var Controller = new ServiceController(FenvitoService.ServiceName);
+				using var Controller = new ServiceController(FenvitoService.ServiceName);
 				switch (Controller.Status)
 				{
 					case ServiceControllerStatus.Running:
@@ -96,9 +96,15 @@ namespace SyneLin
                 {
                     User.GetCryptedUser(MandantEntry.Datenbank, FenvitoUser, Passwort, out _, out var Benutzername, out var Passwortanhang);
                     var DB = new DbConnectionRaw(MandantEntry.Interface, MandantEntry.Datenbank, MandantEntry.Host, MandantEntry.Port, Benutzername, Passwortanhang);
-                    var Benutzertyp = EnumWrapper.GetByID<Benutzertyp>(Convert.ToInt32(DB.getScalar("SELECT eTyp FROM user WHERE aUserName=@User", new Parameter[] { new Parameter("User", FenvitoUser) })));
-                    if (Benutzertyp != WindowsControlLibrary.Benutzerverwaltung.Benutzertyp.Service) throw new InvalidOperationException($"Ein Benutzer vom Typ '{Benutzertyp?.Bezeichnung}' kann sich nicht an {FenvitoPaket.Services} anmelden. Der Typ muss '{WindowsControlLibrary.Benutzerverwaltung.Benutzertyp.Service.Bezeichnung}' sein.");
-                    DB.Close();
+                    try
+                    {
+                        var Benutzertyp = EnumWrapper.GetByID<Benutzertyp>(Convert.ToInt32(DB.getScalar("SELECT eTyp FROM user WHERE aUserName=@User", new Parameter[] { new Parameter("User", FenvitoUser) })));
+                        if (Benutzertyp != WindowsControlLibrary.Benutzerverwaltung.Benutzertyp.Service) throw new InvalidOperationException($"Ein Benutzer vom Typ '{Benutzertyp?.Bezeichnung}' kann sich nicht an {FenvitoPaket.Services} anmelden. Der Typ muss '{WindowsControlLibrary.Benutzerverwaltung.Benutzertyp.Service.Bezeichnung}' sein.");
+                    }
+                    finally
+                    {
+                        DB.Close();
+                    }
                     // Dienst-Benutzer Registrierung prüfen
                     foreach (var FenvitoService in MandantEntry.FenvitoServices.Values)
                     {

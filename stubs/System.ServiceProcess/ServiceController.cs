@@ -8,7 +8,7 @@ namespace System.ServiceProcess
 {
 	public enum ServiceControllerStatus { Stopped = 1, StartPending = 2, StopPending = 3, Running = 4, ContinuePending = 5, PausePending = 6, Paused = 7 }
 
-	public class ServiceController
+	public class ServiceController : IDisposable
 	{
 		private static string Ordner => Path.Combine(Path.GetTempPath(), "backend-dienste");
 
@@ -30,6 +30,10 @@ namespace System.ServiceProcess
 				}
 				return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(datei).Trim().Replace("_", ""), true);
 			}
+		}
+
+		public void Dispose()
+		{
 		}
 
 		public static ServiceController[] GetServices()

@@ -117,6 +117,8 @@ namespace Tests
 			Updateserver.Einrichten("http://127.0.0.1:1");
 			Assert.Empty(DokumentationManager.GetecoDMSHandbücher(ProgressDialogNone.Instanz, out fehler));
 			Assert.Contains("Abruf der Dokumente fehlgeschlagen.", fehler);
+			Assert.Empty(DokumentationManager.GetNews(ProgressDialogNone.Instanz, out fehler));
+			Assert.Contains("Abruf der Dokumente vom UPD-Server fehlgeschlagen.", fehler);
 		}
 	}
 }

@@ -79,6 +79,20 @@ namespace Tests
 		}
 
 		[Fact]
+		public void Download_LaesstOptionaleDateiImLoginOrdner()
+		{
+			Directory.CreateDirectory(Path.Combine(ziel, "Login"));
+			File.WriteAllText(Path.Combine(ziel, "Login", "opt.ini"), "eigene Einstellung");
+			File.WriteAllText(Path.Combine(ziel, "index.txt"), "OPT\tx\t0\tLogin\\opt.ini");
+			new DownloadHelper(ProgressDialogNone.Instanz, (eintrag, pfad) =>
+			{
+				if (eintrag == DownloadHelper.IndexEntry.Index)
+					File.WriteAllText(pfad, "OPT\tx\t0\tLogin\\opt.ini");
+			}).Run(ziel, true);
+			Assert.Equal("eigene Einstellung", Lesen("Login/opt.ini"));
+		}
+
+		[Fact]
 		public void Download_DienstInsZielUndNurInnerhalbDesZiels()
 		{
 			const string server = "updates.vendor.example/Patch/Stabil/Patch 2.1.00.05/Services 2.1.00.05";
