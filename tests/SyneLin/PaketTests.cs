@@ -81,13 +81,14 @@ namespace Tests
 		[Fact]
 		public void Download_LaesstOptionaleDateiImLoginOrdner()
 		{
+			const string index = "OPT\tx\t0\tLogin\\opt.ini";
 			Directory.CreateDirectory(Path.Combine(ziel, "Login"));
 			File.WriteAllText(Path.Combine(ziel, "Login", "opt.ini"), "eigene Einstellung");
-			File.WriteAllText(Path.Combine(ziel, "index.txt"), "OPT\tx\t0\tLogin\\opt.ini");
+			File.WriteAllText(Path.Combine(ziel, "index.txt"), index);
 			new DownloadHelper(ProgressDialogNone.Instanz, (eintrag, pfad) =>
 			{
 				if (eintrag == DownloadHelper.IndexEntry.Index)
-					File.WriteAllText(pfad, "OPT\tx\t0\tLogin\\opt.ini");
+					File.WriteAllText(pfad, index);
 			}).Run(ziel, true);
 			Assert.Equal("eigene Einstellung", Lesen("Login/opt.ini"));
 		}
