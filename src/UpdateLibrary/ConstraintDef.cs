@@ -311,10 +311,10 @@ namespace UpdateLibrary
     internal void Update_R_Table(SortedList<string, TableDef> Tables)
     {
       Update_F_KeyRef();
-      int indexF4 = Tables.IndexOfKey(RefTable);
-      if (indexF4 >= 0)
+      int refIndex = Tables.IndexOfKey(RefTable);
+      if (refIndex >= 0)
       {
-        ref_r_table = Tables.Values[indexF4];
+        ref_r_table = Tables.Values[refIndex];
         Update_R_KeyRef();
       }
       else

@@ -269,12 +269,12 @@ namespace UpdateLibrary
                     }
                     else
                     {
-                        var oSelector = new TableDef_Surrogate(b);
+                        var oSurrogate = new TableDef_Surrogate(b);
 
                         selector.AddSurrogate(
                             typeof(TableDef)
                             , new StreamingContext(StreamingContextStates.All)
-                            , oSelector
+                            , oSurrogate
                         );
                         cnt++;
                     }
@@ -282,11 +282,11 @@ namespace UpdateLibrary
                     c = (char)DatabaseDef.Field_Tag;
                     if (!vers_ht.ContainsKey(c) || DatabaseDef.FieldDef_Vers != vers_ht[c])
                     {
-                        var oSelector = new FieldDef_Surrogate();
+                        var oSurrogate = new FieldDef_Surrogate();
                         selector.AddSurrogate(
                             typeof(FieldDef)
                             , new StreamingContext(StreamingContextStates.All)
-                            , oSelector
+                            , oSurrogate
                         );
                         cnt++;
                     }
@@ -302,11 +302,11 @@ namespace UpdateLibrary
                         }
                         else if ((DatabaseDef.DatabaseDef_Vers - 1) == b)
                         {
-                            var oSelector = new DatabaseDef_Surrogate_V0();
+                            var oSurrogate = new DatabaseDef_Surrogate_V0();
                             selector.AddSurrogate(
                                 typeof(DatabaseDef)
                                 , new StreamingContext(StreamingContextStates.All)
-                                , oSelector
+                                , oSurrogate
                             );
                             cnt++;
                         }
@@ -721,17 +721,17 @@ namespace UpdateLibrary
             zdtB = new FenvitoDataTable(dbConnB, "urlaubsarten", "SELECT * FROM urlaubsarten", a_cd, "UArtID");
             int sto = zdtB.GetOrdinal("-Status-");
             int jso = zdtB.GetOrdinal("-JSON-");
-            IsoCode master = IsoCode.GER;
+            IsoCode masterCode = IsoCode.GER;
 
             zdtB.First();
             while (!zdtB.EOF)
             {
-                zdtB[jso] = new ZJson(master, zdtB.GetString("aArt"));
+                zdtB[jso] = new ZJson(masterCode, zdtB.GetString("aArt"));
                 zdtB.Next();
             }
 
-            ZJson Anew = new ZJson(master, A.value);
-            string Aref = Anew.GetString(master);
+            ZJson Anew = new ZJson(masterCode, A.value);
+            string Aref = Anew.GetString(masterCode);
             int next;
             do
             {
@@ -753,7 +753,7 @@ namespace UpdateLibrary
                     }
 
                     // ist die JSON in "master" gefunden worden?
-                    if (Ajson.GetString(master) == Aref)
+                    if (Ajson.GetString(masterCode) == Aref)
                     {
                         found = true;
                         // ja ist vorhanden
@@ -800,7 +800,7 @@ namespace UpdateLibrary
                     // lege eine neue Zeile an
                     zdtB.AddRow();
                     zdtB[sto] = (int)RecStats.REC_NEW;
-                    zdtB[jso] = new ZJson(master, A.value);
+                    zdtB[jso] = new ZJson(masterCode, A.value);
                     zdtB[A.fieldname] = A.value;
                     // lege noch die aux Felder an
                     foreach (string keys in A.fields.Keys)

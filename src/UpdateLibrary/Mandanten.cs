@@ -378,11 +378,11 @@ namespace UpdateLibrary
           // Header layout: 0xC5 0xDE, version byte, length byte, then length bytes of char/byte
           // pairs. With the header from WriteMagicHeader the length is 2, so one pair is read and
           // data starts at offset 6.
-          if (Buffer[0] == 0xc5 && Buffer[1] == 0xde)
+          if (Buffer[0] == DatabaseDef.Magic1 && Buffer[1] == DatabaseDef.Magic2)
           {
             byte Version = Buffer[2];
 
-            if (Version == 1)
+            if (Version == DatabaseDef.Header_Vers)
             {
               byte Len = Buffer[3];
 
@@ -392,10 +392,10 @@ namespace UpdateLibrary
                 VersHT.Add((char)Buffer[I+4], Buffer[I+5]);
               }
 
-              int ADCC = Len + 4;
-              byte[] ABuffer = new byte[FS.Length - ADCC];
+              int DataStart = Len + 4;
+              byte[] ABuffer = new byte[FS.Length - DataStart];
 
-              Array.Copy(Buffer, ADCC, ABuffer, 0, ABuffer.Length);
+              Array.Copy(Buffer, DataStart, ABuffer, 0, ABuffer.Length);
 
               Buffer = ABuffer;
             }
@@ -478,7 +478,7 @@ namespace UpdateLibrary
           }
         }
 
-        MSd.Write(Buffer_Raw, Offset, Convert.ToInt32(Buffer_Raw.Length - Offset));
+        MSd.Write(Buffer_Raw, Offset, Buffer_Raw.Length - Offset);
 
         MSd.Position = 0;
       }
@@ -512,7 +512,7 @@ namespace UpdateLibrary
           }
         }
 
-        MSd.Write(Buffer_Raw, Offset, Convert.ToInt32(Buffer_Raw.Length - Offset));
+        MSd.Write(Buffer_Raw, Offset, Buffer_Raw.Length - Offset);
 
         MSd.Position = 0;
       }
@@ -526,9 +526,9 @@ namespace UpdateLibrary
     /// </summary>
     public static void WriteMagicHeader(ref MemoryStream MStream)
     {
-      MStream.WriteByte(0xc5);
-      MStream.WriteByte(0xde);
-      MStream.WriteByte(0x01);
+      MStream.WriteByte(DatabaseDef.Magic1);
+      MStream.WriteByte(DatabaseDef.Magic2);
+      MStream.WriteByte(DatabaseDef.Header_Vers);
 
       MStream.WriteByte(0x00);                       // Länge - wird Später nachgeholt.
       MStream.WriteByte((byte)'y');                  // FenvitoZeichenSatz

@@ -11,7 +11,7 @@ namespace UpdateLibrary
     /// </summary>
     public class TableDef_Surrogate : ISerializationSurrogate
         {
-        MemberInfo[] mia;
+        FieldInfo[] mia;
         Dictionary<string, FieldInfo> ht;
         TableDef td;
 
@@ -64,8 +64,8 @@ namespace UpdateLibrary
                         {
                         if (String.CompareOrdinal(se.Name, mia[i].Name)==0)
                             {
-                            ht.Add(se.Name, (FieldInfo)mia[i]);
-                            fi=(FieldInfo)mia[i];
+                            ht.Add(se.Name, mia[i]);
+                            fi=mia[i];
                             break;
                             }
                         }

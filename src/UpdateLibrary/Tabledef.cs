@@ -268,8 +268,8 @@ namespace UpdateLibrary
             fields = new FieldDef[fc];
             Array.Copy(field, fields, fc);
             sl_fielddef = new SortedList<string, FieldDef>(fields.Length, new StringIComparer<string>());
-            foreach(FieldDef uk in fields)
-                sl_fielddef.Add(uk.Name, uk);
+            foreach(FieldDef fd in fields)
+                sl_fielddef.Add(fd.Name, fd);
 
             indices = index;
             keys = new KeyDef[kc];

@@ -53,13 +53,13 @@ namespace UpdateLibrary
             }
 
         /// <summary>
-        /// Works on tokens from Spliddor. Everything after AS, up to an optional WITH ... CHECK
+        /// Works on tokens from Splitter. Everything after AS, up to an optional WITH ... CHECK
         /// OPTION tail, becomes the definition. Returns the view name.
         /// </summary>
         private string   Build(string SQL)
             {
             int Pos = 0;
-            string[] sa = Spliddor(SQL, 0), parts;
+            string[] sa = Splitter(SQL, 0), parts;
             char[] splitarray = new char[] { ',', '\r' };
             string s, q;
             string c = "";
@@ -171,12 +171,12 @@ namespace UpdateLibrary
         /// deeper than Klammern stay inside one token. With Klammern 0, "(a b)" becomes "(", "a
         /// b)".
         /// </summary>
-        public static string[] Spliddor(string S, int Klammern)
+        public static string[] Splitter(string S, int Klammern)
             {
             bool apo = false;
             char quote = '\0';
             int par=0;
-            ArrayList hm=new ArrayList(); //Klammern
+            ArrayList tokens=new ArrayList();
 
             S = S.Replace("\r", "");
             int l;
@@ -210,7 +210,7 @@ namespace UpdateLibrary
                     if (sb.Length > 0)
                         {
                         sb.Append(cur);
-                        hm.Add(sb.ToString());
+                        tokens.Add(sb.ToString());
                         sb.Length=0;
                         continue;
                         }
@@ -221,12 +221,12 @@ namespace UpdateLibrary
                     if (par <= Klammern)
                       if (sb.Length > 0)
                         {
-                        hm.Add(sb.ToString());
+                        tokens.Add(sb.ToString());
                         sb.Length=0;
                         }
                     par++;
                     if (par <= Klammern)
-                      hm.Add(cur.ToString());
+                      tokens.Add(cur.ToString());
                     else
                       sb.Append(cur);
                     continue;
@@ -237,17 +237,17 @@ namespace UpdateLibrary
                         {
                         if (sb.Length > 0)
                             {
-                            hm.Add(sb.ToString());
+                            tokens.Add(sb.ToString());
                             sb.Length=0;
                             }
-                        hm.Add(cur.ToString());
+                        tokens.Add(cur.ToString());
                         }
                     else
                         {
                         sb.Append(cur);
                         if (par-1 <= Klammern)
                             {
-                            hm.Add(sb.ToString());
+                            tokens.Add(sb.ToString());
                             sb.Length=0;
                             }
                         }
@@ -262,7 +262,7 @@ namespace UpdateLibrary
                     else
                         if (sb.Length > 0)
                             {
-                            hm.Add(sb.ToString());
+                            tokens.Add(sb.ToString());
                             sb.Length=0;
                             }
                     continue;
@@ -279,14 +279,14 @@ namespace UpdateLibrary
                 sb.Append(cur);
               } //for(ramdom)
             if (sb.Length>0)
-                hm.Add(sb.ToString());
+                tokens.Add(sb.ToString());
 
             int j = 0;
             string s;
-            string[] sa=new string[hm.Count], result;
-            for (int i = 0; i < hm.Count; i++)
+            string[] sa=new string[tokens.Count], result;
+            for (int i = 0; i < tokens.Count; i++)
                 {
-                s = (string)hm[i];
+                s = (string)tokens[i];
                 // A token starting with newline passes the newline to the previous token, so line
                 // ends stay with the earlier word.
                 if (s.StartsWith("\n"))
@@ -298,11 +298,11 @@ namespace UpdateLibrary
                 if (s != "")
                   sa[j++] = s;
                 } //for(random)
-            if (hm.Count == j)
+            if (tokens.Count == j)
                 return sa;
             result = new string[j];
             Array.Copy(sa, 0, result, 0, j);
             return result;
-            } //Spliddor()
+            } //Splitter()
         } //class ViewDef
     }

@@ -73,7 +73,7 @@ namespace Tests
 			Assert.Equal("v_auftrag", view.Name);
 			Assert.Contains("from(`auftrag` `a` join `kunde` `k`", view.definition);
 			Assert.True(schema.sl_tblDef.ContainsKey("v_alt"));
-			Assert.Equal(new[] { "(", "a", "b", ")" }, ViewDef.Spliddor("(a b)", 1));
+			Assert.Equal(new[] { "(", "a", "b", ")" }, ViewDef.Splitter("(a b)", 1));
 			Assert.Equal("utf8mb4", new TableDef(auftrag.Create_Script()).Charset);
 		}
 
