@@ -63,7 +63,7 @@ namespace WindowsControlLibrary.Mandanten
 		{
 			string sStr;
 			int i, j;
-			int shuffle2 = -1;
+			int iJsonStart = -1;
 			if (this.sb.Length > 0)
 			{
 				if (BScan && this.sb.Length > 2)
@@ -87,12 +87,9 @@ namespace WindowsControlLibrary.Mandanten
 							break;
 						}
 
-						int ix;
-
-						ix = s;
 						j = i + 1;
 
-						cmd = sStr.Substring(ix, j);
+						cmd = sStr.Substring(s, j);
 						// VAR scanning
 						if (cmd == "$VAR_ON$")
 						{
@@ -109,17 +106,17 @@ namespace WindowsControlLibrary.Mandanten
 						{
 							// do all JSON lines in one execution
 							this.bJSONScan = true;
-							sStr = sStr.Remove(ix, j);
+							sStr = sStr.Remove(s, j);
 							// Remembers where the JSON block started so $JSON_OFF$ can cut the
 							// text between the two markers out of the SQL.
-							shuffle2 = s;
+							iJsonStart = s;
 						}
 						else if (cmd == "$JSON_OFF$")
 						{
 							this.bJSONScan = false;
-							sStr = sStr.Remove(ix, j);
-							i = ix - shuffle2;
-							sStr = sStr.Remove(shuffle2, i);
+							sStr = sStr.Remove(s, j);
+							i = s - iJsonStart;
+							sStr = sStr.Remove(iJsonStart, i);
 						}
 						else
 						{
@@ -286,7 +283,6 @@ namespace WindowsControlLibrary.Mandanten
 
 			// 1. Update-Fases
 
-			strukkyL1 SktS = A;
 			foreach (strukkyL2 sL2 in A.strL2)
 			{
 				ZJson zJRef = new ZJson(code, sL2.refValues[0]);
@@ -306,7 +302,7 @@ namespace WindowsControlLibrary.Mandanten
 
 						if (zLRef == null || zLRef.IsEmpty)
 						{
-							aZDT[iState] = 1;
+							aZDT[iState] = (int)RecStats.REC_OKEY;
 							iBlind++;
 							aZDT.Next();
 							continue;
@@ -327,7 +323,7 @@ namespace WindowsControlLibrary.Mandanten
 								iSet++;
 								// With the update field also a reference field, the German value
 								// is the match key and is never overwritten.
-								if (name == "ger" && SktS.refFields.Contains(SktS.updField))
+								if (name == "ger" && A.refFields.Contains(A.updField))
 								{
 									iOk++;
 								}
@@ -344,12 +340,12 @@ namespace WindowsControlLibrary.Mandanten
 									{
 										zLUpd.SetString(name, sNew);
 										aZDT[A.updField] = zLUpd.JSON;
-										aZDT[iState] = 3;
+										aZDT[iState] = (int)RecStats.REC_DIRT;
 										iOk++;
 									}
 								}
 							}
-							aZDT[iState] = 1;
+							aZDT[iState] = (int)RecStats.REC_OKEY;
 						}
 
 						if (bL2exists)
@@ -359,25 +355,25 @@ namespace WindowsControlLibrary.Mandanten
 						aZDT.Next();
 					}
 
-					if (!bL2exists && SktS.newRows)
+					if (!bL2exists && A.newRows)
 					{
 						// Neuen Eintrag in L2 anlegen
 						aZDT.AddRow();
 
-						aZDT[iState] = 2;
+						aZDT[iState] = (int)RecStats.REC_NEW;
 						aZDT[iUpd] = sL2.updValue;
 						aZDT[A.updField] = sL2.updValue;
 
 						for (int jj = 0; jj < A.auxFields.Count; jj++)
 						{
-							string baum = sL2.auxValues[jj];
+							string sAuxValue = sL2.auxValues[jj];
 							// @NextAvailID@ asks the database once and then counts up locally, so
 							// several new rows in one block get consecutive IDs, e.g. 40, 41, 42.
-							if (baum == "@NextAvailID@")
+							if (sAuxValue == "@NextAvailID@")
 							{
 								if (iAuxID == null)
 								{
-									iAuxID = dp_DbConn.NextAvailableID(SktS.tablename, SktS.auxFields[jj]);
+									iAuxID = dp_DbConn.NextAvailableID(A.tablename, A.auxFields[jj]);
 								}
 								else
 								{
@@ -385,14 +381,14 @@ namespace WindowsControlLibrary.Mandanten
 								}
 								aZDT[A.auxFields[jj]] = iAuxID.Value;
 							}
-							else if (baum == "@AI@")
+							else if (sAuxValue == "@AI@")
 							{
 								// @AI@ leaves the field to the database's auto-increment.
 								aZDT[A.auxFields[jj]] = DBNull.Value;
 							}
 							else
 							{
-								aZDT[A.auxFields[jj]] = baum;
+								aZDT[A.auxFields[jj]] = sAuxValue;
 							}
 						}
 					}
@@ -405,8 +401,8 @@ namespace WindowsControlLibrary.Mandanten
 		{
 			try
 			{
-				strukkyL1 SktS = ZJson.DeserializeObject<strukkyL1>(sbJSON.ToString().Trim());
-				JSON_DbUpdate(SktS);
+				strukkyL1 strL1 = ZJson.DeserializeObject<strukkyL1>(sbJSON.ToString().Trim());
+				JSON_DbUpdate(strL1);
 				return 0;
 			}
 			catch (Exception ex)
@@ -439,16 +435,16 @@ namespace WindowsControlLibrary.Mandanten
 		private void Parser(string[] Cleanup_files, string[] Files)
 		{
 			this.OnParsing(new ParserEventArgs(0));
-			foreach (string str2 in Files)
+			foreach (string sFile in Files)
 			{
-				if (!File.Exists(str2))
+				if (!File.Exists(sFile))
 				{
 					this.sql_err = -6;
-					this.ShowMessageBox("Die Datei '" + str2 + "' konnte nicht gefunden werden.", null);
+					this.ShowMessageBox("Die Datei '" + sFile + "' konnte nicht gefunden werden.", null);
 					break;
 				}
 				this.OnParsing(new ParserEventArgs(this.parser_cnt));
-				this.sql_err = this.Parser2(str2);
+				this.sql_err = this.Parser2(sFile);
 				if (this.sql_err < 0)
 				{
 					break;
@@ -461,21 +457,21 @@ namespace WindowsControlLibrary.Mandanten
 			}
 			else
 			{
-				int sql_err = this.sql_err;
-				foreach (string str3 in Cleanup_files)
+				int first_err = this.sql_err;
+				foreach (string sCleanupFile in Cleanup_files)
 				{
-					if (!File.Exists(str3))
+					if (!File.Exists(sCleanupFile))
 					{
 						this.sql_err = -6;
-						this.ShowMessageBox("Die Datei '" + str3 + "' konnte nicht gefunden werden.", null);
+						this.ShowMessageBox("Die Datei '" + sCleanupFile + "' konnte nicht gefunden werden.", null);
 						break;
 					}
-					if (this.Parser2(str3) != 0)
+					if (this.Parser2(sCleanupFile) != 0)
 					{
 						break;
 					}
 				}
-				this.sql_err = sql_err;
+				this.sql_err = first_err;
 			}
 		}
 
@@ -1002,13 +998,13 @@ namespace WindowsControlLibrary.Mandanten
 				{
 					// Percent of max_lines read; e.g. 30500 of 61000 lines gives 50. The event
 					// fires once per 2-point step, and never above 100.
-					int num = (this.line_count * 100) / this.max_lines;
-					if ((num > this.last_percent) && (num <= 100))
+					int percent = (this.line_count * 100) / this.max_lines;
+					if ((percent > this.last_percent) && (percent <= 100))
 					{
 						this.last_percent += 2;
 						this.Progress(null, e);
 					}
-					System.Diagnostics.Trace.WriteLine(string.Format("{0} / {1} / {2} / {3}", this.line_count.ToString(), this.max_lines.ToString(), num, this.last_percent), "Progress B");
+					System.Diagnostics.Trace.WriteLine(string.Format("{0} / {1} / {2} / {3}", this.line_count.ToString(), this.max_lines.ToString(), percent, this.last_percent), "Progress B");
 				}
 			}
 		}
