@@ -17,7 +17,7 @@ namespace Fenvito.Berichtsgenerator
 	{
 		private System.String errorMsg = "";
 		private DataSet ds;
-		private DataSet ds2;
+		private DataSet dsHeader;
 		private DataTable dtConditions;
 		private DataTable dtHeader;
 		private DataTable dtFields;
@@ -197,17 +197,17 @@ namespace Fenvito.Berichtsgenerator
 			query.Where(tjt.BenutzerReportID == ReportTableID | fct.BenutzerReportID == ReportTableID);
 			query.OrderBy(tbt.TabelleID, DatabaseLibrary.Dal.SortOrder.Ascending);
 
-			var dt = new FenvitoDataTable(Dbc, query.QueryString);
+			var zdtTables = new FenvitoDataTable(Dbc, query.QueryString);
 
 			// Only fields used by a condition or as a join column are exported; these are the IDs
 			// that the constraints in the DataSet require.
-			var dt2 = new FenvitoDataTable(Dbc, "(SELECT d.* FROM datenbankfelder d JOIN filtercondition f ON f.FieldID=d.DatenbankfeldID WHERE f.BenutzerReportID=" + ReportTableID.ToString() +
+			var zdtFields = new FenvitoDataTable(Dbc, "(SELECT d.* FROM datenbankfelder d JOIN filtercondition f ON f.FieldID=d.DatenbankfeldID WHERE f.BenutzerReportID=" + ReportTableID.ToString() +
 								") UNION DISTINCT (SELECT d.* FROM datenbankfelder d JOIN tablejoin j ON d.DatenbankfeldID=j.JoinColumnID WHERE j.BenutzerReportID=" + ReportTableID.ToString() +
 								") ORDER BY DatenbankfeldID");
 
-			var dt3 = new FenvitoDataTable(Dbc, "SELECT j.* FROM tablejoin j WHERE BenutzerReportID=" + ReportTableID.ToString() + " ORDER BY eJoinType,TableJoinID,JoinTableID");
+			var zdtJoinTables = new FenvitoDataTable(Dbc, "SELECT j.* FROM tablejoin j WHERE BenutzerReportID=" + ReportTableID.ToString() + " ORDER BY eJoinType,TableJoinID,JoinTableID");
 
-			var dt4 = new FenvitoDataTable(Dbc, "SELECT f.* FROM filtercondition f WHERE BenutzerReportID=" + ReportTableID.ToString());
+			var zdtConditions = new FenvitoDataTable(Dbc, "SELECT f.* FROM filtercondition f WHERE BenutzerReportID=" + ReportTableID.ToString());
 
 			var ver = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 			var fenvitoVersion = String.Format("{0}.{1}.{2:D2}.{3:D2}", ver.Major, ver.Minor, ver.Build, ver.Revision);
@@ -226,94 +226,94 @@ namespace Fenvito.Berichtsgenerator
 				fenvitoVersion,
 				true // Optimierung einschalten
 			});
-			dt.First();
-			while (!dt.EOF)
+			zdtTables.First();
+			while (!zdtTables.EOF)
 			{
 				dtTables.Rows.Add(new Object[]
 				{
-					dt[tbt.aTabellenName.ColumnName],
-					dt[tbt.TabelleID.ColumnName]
+					zdtTables[tbt.aTabellenName.ColumnName],
+					zdtTables[tbt.TabelleID.ColumnName]
 				});
-				dt.Next();
+				zdtTables.Next();
 			}
-			dt2.First();
-			while (!dt2.EOF)
+			zdtFields.First();
+			while (!zdtFields.EOF)
 			{
 				dtFields.Rows.Add(new Object[]
 				{
-					dt2[dft.aFeld.ColumnName],
-					dt2[dft.DatenbankfeldID.ColumnName],
-					dt2[dft.TabelleID.ColumnName],
-					dt2[dft.aBezeichnung.ColumnName],
-					dt2[dft.eTyp.ColumnName]
+					zdtFields[dft.aFeld.ColumnName],
+					zdtFields[dft.DatenbankfeldID.ColumnName],
+					zdtFields[dft.TabelleID.ColumnName],
+					zdtFields[dft.aBezeichnung.ColumnName],
+					zdtFields[dft.eTyp.ColumnName]
 				});
-				dt2.Next();
+				zdtFields.Next();
 			}
 
-			var ColJoinTableID = dt3.GetOrdinal(tjt.JoinTableID.ColumnName);
+			var ColJoinTableID = zdtJoinTables.GetOrdinal(tjt.JoinTableID.ColumnName);
 			// Tabellen-Joins, deren Verweis auf einen anderen Tabellen-Join rückwärts steht,
 			// umsortieren
 
 			for (int i = 0; i < 20; i++)
 			{
 				var ok = true;
-				dt3.First();
-				while (!dt3.EOF)
+				zdtJoinTables.First();
+				while (!zdtJoinTables.EOF)
 				{
-					var idx = dt3.Cursor;
-					var id = dt3.GetNullsafeInt(ColJoinTableID, 0);
+					var idx = zdtJoinTables.Cursor;
+					var id = zdtJoinTables.GetNullsafeInt(ColJoinTableID, 0);
 					if (id != 0)
 					{
 						// Locate moves the cursor to the referenced join; a cursor after idx means
 						// the reference points forward in the current order.
-						if (dt3.Locate("TableJoinID", id.ToString()) && dt3.Cursor>idx)
+						if (zdtJoinTables.Locate("TableJoinID", id.ToString()) && zdtJoinTables.Cursor>idx)
 						{
-							dt3.MoveTo(idx);
-							var row = dt3.CurrentDataRow;
+							zdtJoinTables.MoveTo(idx);
+							var row = zdtJoinTables.CurrentDataRow;
 							// Append a copy at the end before deleting at idx, so the other rows
 							// keep their positions when the scan starts again.
-							dt3.AddDataRow(row);
-							dt3.DeleteRow(idx);
+							zdtJoinTables.AddDataRow(row);
+							zdtJoinTables.DeleteRow(idx);
 							ok = false;
 							break;
 						}
-						dt3.MoveTo(idx);
+						zdtJoinTables.MoveTo(idx);
 					}
-					dt3.Next();
+					zdtJoinTables.Next();
 				}
 				if (ok)
 					break;
 			}
 
-			dt3.First();
-			while (!dt3.EOF)
+			zdtJoinTables.First();
+			while (!zdtJoinTables.EOF)
 			{
 				dtJoinTables.Rows.Add(new Object[]
 				{
-					dt3[tjt.TableJoinID.ColumnName],
-					dt3[tjt.TabelleID.ColumnName],
-					dt3[tjt.aAlias.ColumnName],
-					dt3.GetByte(tjt.eJoinType.ColumnName),
-					dt3[tjt.JoinTableID.ColumnName],
-					dt3[tjt.JoinColumnID.ColumnName]
+					zdtJoinTables[tjt.TableJoinID.ColumnName],
+					zdtJoinTables[tjt.TabelleID.ColumnName],
+					zdtJoinTables[tjt.aAlias.ColumnName],
+					zdtJoinTables.GetByte(tjt.eJoinType.ColumnName),
+					zdtJoinTables[tjt.JoinTableID.ColumnName],
+					zdtJoinTables[tjt.JoinColumnID.ColumnName]
 				});
-				dt3.Next();
+				zdtJoinTables.Next();
 			}
-			dt4.First();
-			while (!dt4.EOF)
+			zdtConditions.First();
+			while (!zdtConditions.EOF)
 			{
-				var wert2 = dt4.GetString(fct.aWert2.ColumnName);
+				var wert2 = zdtConditions.GetString(fct.aWert2.ColumnName);
 				dtConditions.Rows.Add(new Object[]
 				{
-					dt4[fct.TableID.ColumnName],
-					dt4[fct.FieldID.ColumnName],
-					dt4[fct.eConditionType.ColumnName],
-					dt4[fct.aWert1.ColumnName],
-					dt4[fct.aAnzeigeWert1.ColumnName],
-					wert2 == ""		? Convert.DBNull : dt4[fct.aWert2.ColumnName],
-					wert2 == ""		? Convert.DBNull : dt4[fct.aAnzeigeWert2.ColumnName]
+					zdtConditions[fct.TableID.ColumnName],
+					zdtConditions[fct.FieldID.ColumnName],
+					zdtConditions[fct.eConditionType.ColumnName],
+					zdtConditions[fct.aWert1.ColumnName],
+					zdtConditions[fct.aAnzeigeWert1.ColumnName],
+					wert2 == ""		? Convert.DBNull : zdtConditions[fct.aWert2.ColumnName],
+					wert2 == ""		? Convert.DBNull : zdtConditions[fct.aAnzeigeWert2.ColumnName]
 				});
-				dt4.Next();
+				zdtConditions.Next();
 			}
 			try
 			{
@@ -352,16 +352,16 @@ namespace Fenvito.Berichtsgenerator
 					return 0;
 			}
 
-			if (ds2 == null)
+			if (dsHeader == null)
 			{
-				ds2 = new DataSet();
+				dsHeader = new DataSet();
 			}
 			else
 			{
 				// Clears earlier tables so the Header is read into an empty DataSet.
-				ds2.Tables.Clear();
+				dsHeader.Tables.Clear();
 			};
-			var tbl = ds2.Tables.Add("Header");
+			var tbl = dsHeader.Tables.Add("Header");
 			try
 			{
 				if (XMLString != null)
@@ -504,25 +504,25 @@ namespace Fenvito.Berichtsgenerator
 					new Parameter(brt.Versionhash.ColumnName, DBDefaultValue.Value)
 					});
 				
-				var sendMsg = false;
+				var found = false;
 				// joins neu einfügen und deren IDs vermerken/übersetzen
 				var dtjoin = new FenvitoDataTable(Dbc, "tablejoin", "SELECT * FROM tablejoin WHERE FALSE", null, new string[] {"TableJoinID"});
 				foreach (DataRow row in dtJoinTables.Rows)
 				{
 					dtjoin.AddRow();
 					dtjoin["BenutzerReportID"] = reportID;
-					sendMsg = false;
+					found = false;
 					foreach (DataRow row2 in dtTables.Rows)
 					{
 						// Join rows whose table is not in the file get a null TabelleID.
 						if(row["TableID"].Equals(row2["TableID"]))
 						{
 							dtjoin["TabelleID"] = row2["TID"];
-							sendMsg = true;
+							found = true;
 							break;
 						}
 					}
-					if (!sendMsg)
+					if (!found)
 					{
 						dtjoin["TabelleID"] = null;
 					}
@@ -539,18 +539,18 @@ namespace Fenvito.Berichtsgenerator
 					while (!dtjoin.EOF)
 					{
 						var alias = dtjoin.GetString("aAlias");
-						sendMsg = false;
+						found = false;
 						foreach (DataRow row in dtJoinTables.Rows)
 						{
 							if (row["Alias"].ToString() == alias)
 							{
 								var dbid = dtjoin.GetInt32("TableJoinID");
 								TableJoinMap.Add((int) row["TableJoinID"], dbid);
-								sendMsg = true;
+								found = true;
 								break;
 							}
 						}
-						if (!sendMsg)
+						if (!found)
 						{
 							dtjoin["TabelleID"] = null;
 						}
@@ -563,7 +563,7 @@ namespace Fenvito.Berichtsgenerator
 					while (!dtjoin.EOF)
 					{
 						var alias = dtjoin.GetString("aAlias");
-						sendMsg = false;
+						found = false;
 						foreach (DataRow row in dtJoinTables.Rows)
 						{
 							if (row["Alias"].ToString() == alias)
@@ -598,11 +598,11 @@ namespace Fenvito.Berichtsgenerator
 										dbid = -1;
 									}
 								}
-								sendMsg = true;
+								found = true;
 								break;
 							}
 						}
-						if (!sendMsg)
+						if (!found)
 						{
 							dtjoin["TabelleID"] = null;
 						}
@@ -611,10 +611,10 @@ namespace Fenvito.Berichtsgenerator
 					dtjoin.Update(TransMode.AutoCommit);
 
 					// filter einfügen
-					sendMsg = false;
+					found = false;
 					foreach (DataRow row in dtConditions.Rows)
 					{
-						sendMsg = false;
+						found = false;
 						// Conditions whose join or field could not be mapped are skipped and
 						// counted, not inserted.
 						if (TableJoinMap.TryGetValue((int) row[dcCnd_TblJnID], out int tableID) && FieldMap.TryGetValue((int) row[dcCnd_FldID], out int fieldID))
