@@ -201,32 +201,32 @@ namespace SyneLin
                 // Materialised with ToList because files are moved while iterating; the index
                 // download file, the backup and uninstall folders and the Login folder stay in
                 // place.
-                foreach (string text in Directory.EnumerateFiles(this.zielDirectory, "*.*", SearchOption.AllDirectories).ToList<string>())
+                foreach (string file in Directory.EnumerateFiles(this.zielDirectory, "*.*", SearchOption.AllDirectories).ToList<string>())
                 {
-                    this.currentTask = "Backup von '" + text + "'";
-                    if (!this.zielIndexFile.IsEqualPath(text) && !this.backupDirectory.IsParentDirectory(Path.GetDirectoryName(text))
-                        && !this.uninstallDirectory.IsParentDirectory(Path.GetDirectoryName(text)) &&
-                        (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(text))))
+                    this.currentTask = "Backup von '" + file + "'";
+                    if (!this.zielIndexFile.IsEqualPath(file) && !this.backupDirectory.IsParentDirectory(Path.GetDirectoryName(file))
+                        && !this.uninstallDirectory.IsParentDirectory(Path.GetDirectoryName(file)) &&
+                        (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(file))))
                     {
                         // Replace swaps every occurrence of the target path in the string, which
                         // relies on the target path appearing only as the prefix.
-                        string text2 = text.Replace(this.zielDirectory, this.backupDirectory);
-                        CreateDirectory(Path.GetDirectoryName(text2));
-                        if (File.Exists(text2))
+                        string backupFile = file.Replace(this.zielDirectory, this.backupDirectory);
+                        CreateDirectory(Path.GetDirectoryName(backupFile));
+                        if (File.Exists(backupFile))
                         {
-                            File.Delete(text2);
+                            File.Delete(backupFile);
                         }
-                        File.Move(text, text2);
+                        File.Move(file, backupFile);
                     }
                 }
                 // After the files have moved out, the remaining subfolders are emptied shells and
                 // are removed, except the backup, uninstall and Login folders.
-                foreach (string text3 in Directory.GetDirectories(this.zielDirectory))
+                foreach (string directory in Directory.GetDirectories(this.zielDirectory))
                 {
-                    this.currentTask = "Backup-Ordner '" + text3 + "' löschen";
-                    if (!this.backupDirectory.IsParentDirectory(text3) && !this.uninstallDirectory.IsParentDirectory(text3) && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(text3)))
+                    this.currentTask = "Backup-Ordner '" + directory + "' löschen";
+                    if (!this.backupDirectory.IsParentDirectory(directory) && !this.uninstallDirectory.IsParentDirectory(directory) && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(directory)))
                     {
-                        Directory.Delete(text3, true);
+                        Directory.Delete(directory, true);
                     }
                 }
                 if (this.loginDirectoryNew != null && Directory.Exists(this.loginDirectoryNew))
@@ -257,20 +257,20 @@ namespace SyneLin
                     // When the target file lies under Login, the existing file at its normal place
                     // becomes the source and the write goes to Login\_new instead, so the live
                     // Login folder is never overwritten while the program may be running from it.
-                    string text = (this.vorlageDirectory == null) ? null : Path.Combine(this.vorlageDirectory, indexEntry.FileName);
+                    string vorlageFile = (this.vorlageDirectory == null) ? null : Path.Combine(this.vorlageDirectory, indexEntry.FileName);
                     if (!this.backupDirectory.IsParentDirectory(Path.GetDirectoryName(path)) && !this.uninstallDirectory.IsParentDirectory(Path.GetDirectoryName(path)))
                     {
                         if (this.loginDirectory != null && this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(path)))
                         {
                             if (this.vorlageDirectory != null)
                             {
-                                text = path;
+                                vorlageFile = path;
                             }
                             path = DownloadHelper.CombineInside(this.zielDirectory, indexEntry.FileName.ErsetzeErstes("Login\\", "Login\\_new\\"));
                         }
                         DownloadHelper.CreateDirectory(Path.GetDirectoryName(path));
-                        FileInfo fileInfo = (text == null) ? null : new FileInfo(text);
-                        bool flag = fileInfo != null && fileInfo.Exists;
+                        FileInfo fileInfo = (vorlageFile == null) ? null : new FileInfo(vorlageFile);
+                        bool vorlageExists = fileInfo != null && fileInfo.Exists;
                         // Entries of the OPT package carry no size and are always offered to the
                         // downloader first; the old file is used only if the downloader did not
                         // create the target. A file under Login is copied, so it stays in the live
@@ -278,9 +278,9 @@ namespace SyneLin
                         if (indexEntry.Paket == DownloadHelper.IndexEntry.OptPaket)
                         {
                             fileDownloader(indexEntry, path);
-                            if (!File.Exists(path) && flag)
+                            if (!File.Exists(path) && vorlageExists)
                             {
-                                if (this.vorlageDirectory == this.backupDirectory && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(text))))
+                                if (this.vorlageDirectory == this.backupDirectory && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(vorlageFile))))
                                 {
                                     fileInfo.MoveTo(path);
                                 }
@@ -292,17 +292,17 @@ namespace SyneLin
                         }
                         else if (!this.fileHandled?.Invoke(indexEntry) ?? true)
                         {
-                            IndexEntry indexEntry2;
+                            IndexEntry vorlageEntry;
                             // A local file is reused only when the template index lists it with
                             // the same hash and its length matches the new index size; otherwise
                             // it is downloaded.
-                            if (flag && this.vorlageIndex.TryGetValue(indexEntry.FileName, out indexEntry2) &&
-                                indexEntry.Hash == indexEntry2.Hash && fileInfo.Length == indexEntry.Size)
+                            if (vorlageExists && this.vorlageIndex.TryGetValue(indexEntry.FileName, out vorlageEntry) &&
+                                indexEntry.Hash == vorlageEntry.Hash && fileInfo.Length == indexEntry.Size)
                             {
                                 // A template file under Login is left in place, because Login
                                 // files are not moved into the backup, so moving them would take
                                 // them away from the live folder.
-                                if (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(text)))
+                                if (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(vorlageFile)))
                                 {
                                     if (this.vorlageDirectory == this.backupDirectory)
                                     {
@@ -334,11 +334,11 @@ namespace SyneLin
             // Sorted in descending order so that nested folders come before their parents;
             // Directory.Delete without recursion fails on folders that still hold files, so only
             // empty folders go, and anything left over stays as a backup.
-            foreach (string text in Directory.EnumerateDirectories(this.backupDirectory, "*.*", SearchOption.AllDirectories).OrderByDescending(o => o).ToList())
+            foreach (string directory in Directory.EnumerateDirectories(this.backupDirectory, "*.*", SearchOption.AllDirectories).OrderByDescending(o => o).ToList())
             {
                 try
                 {
-                    Directory.Delete(text);
+                    Directory.Delete(directory);
                 }
                 catch
                 {
@@ -350,21 +350,21 @@ namespace SyneLin
         {
             using (this.progressManager.UseIndefinit("Backup wiederherstellen"))
             {
-                foreach (string text in Directory.EnumerateFiles(this.backupDirectory, "*.*", SearchOption.AllDirectories).ToList())
+                foreach (string backupFile in Directory.EnumerateFiles(this.backupDirectory, "*.*", SearchOption.AllDirectories).ToList())
                 {
-                    string text2 = text.Replace(this.backupDirectory, this.zielDirectory);
+                    string file = backupFile.Replace(this.backupDirectory, this.zielDirectory);
                     // Files under Login were never moved into the backup, so those paths are
                     // skipped; the unfinished Login\_new folder is discarded afterwards.
-                    if (!this.backupDirectory.IsParentDirectory(Path.GetDirectoryName(text2))
-                        && !this.uninstallDirectory.IsParentDirectory(Path.GetDirectoryName(text2))
-                        && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(text2))))
+                    if (!this.backupDirectory.IsParentDirectory(Path.GetDirectoryName(file))
+                        && !this.uninstallDirectory.IsParentDirectory(Path.GetDirectoryName(file))
+                        && (this.loginDirectory == null || !this.loginDirectory.IsParentDirectory(Path.GetDirectoryName(file))))
                     {
-                        DownloadHelper.CreateDirectory(Path.GetDirectoryName(text2));
-                        if (File.Exists(text2))
+                        DownloadHelper.CreateDirectory(Path.GetDirectoryName(file));
+                        if (File.Exists(file))
                         {
-                            File.Delete(text2);
+                            File.Delete(file);
                         }
-                        File.Move(text, text2);
+                        File.Move(backupFile, file);
                     }
                 }
                 if (this.loginDirectoryNew != null && Directory.Exists(this.loginDirectoryNew))

@@ -293,11 +293,11 @@ namespace SyneLin
 
 					VerweisManager.SendMessage("Aktualisierung von Mandant '" + Mandant.Bezeichnung + "'...");
 
-					DbConnectionRaw connection1;
-					if (!Mandant.VerifyDatabase(out connection1, false, true))
+					DbConnectionRaw mandantConnection;
+					if (!Mandant.VerifyDatabase(out mandantConnection, false, true))
 						throw new Exception("Datenbank-Verifizierung des Mandanten '" + Mandant.Bezeichnung + "' fehlgeschlagen.");
 
-					DbConnectionRaw ManipulationConnectionBackup = DbConnection.Current.ReplaceMainConnection(connection1);
+					DbConnectionRaw ManipulationConnectionBackup = DbConnection.Current.ReplaceMainConnection(mandantConnection);
 					try
 					{
 						if (PaketManager.TryGetValue(Tools.FenvitoPaket.Datenbank, out dmDatenbank))
@@ -372,10 +372,10 @@ namespace SyneLin
 									try
 									{
 										// Import
-										string intemediate = Path.GetTempFileName();
-										UpdHelper.DownloadFile(e.Url, intemediate);
-										sprachImport.Import(ProgressDialog, intemediate, out _);
-										File.Delete(intemediate);
+										string intermediate = Path.GetTempFileName();
+										UpdHelper.DownloadFile(e.Url, intermediate);
+										sprachImport.Import(ProgressDialog, intermediate, out _);
+										File.Delete(intermediate);
 									}
 									catch (Exception exp)
 									{
@@ -507,7 +507,7 @@ namespace SyneLin
 					finally
 					{
 						// Datenbank-Verbindung freigeben
-						connection1.Close();
+						mandantConnection.Close();
 						DbConnection.Current.ReplaceMainConnection(ManipulationConnectionBackup);
 					}
 				}
